@@ -1,0 +1,6 @@
+using System.Runtime.Serialization;
+
+namespace Brarovo.Front.Api.TorvoNia {
+    [DataContract]
+    public sealed class CloseConnectionResponse : TorvoNiaResponsePacket { }
+}

@@ -1,0 +1,12 @@
+using System.Runtime.Serialization;
+using Brarovo.Front.Api.Attributes.JetBrains;
+
+namespace Brarovo.Front.Api.TorvoNia
+{
+    [DataContract]
+    public sealed class DataSyncRequest
+    {
+        [DataMember(Name = "seq")]
+        public int RequestNumber;
+    }
+}

@@ -1,0 +1,56 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Common;
+
+namespace Brarovo.Front.Api.TorvoNia.OrdersStorage
+{
+    /// <summary>
+    /// Keeps connections on a stack; every operation locks on the stack so Dispose and
+    /// CloseConnections do not interleave.
+    /// </summary>
+    public sealed class DbConnectionPool<TConnection> : IDisposable where TConnection : DbConnection
+    {
+        private readonly Stack<TConnection> underlyingConnections = new Stack<TConnection>();
+
+        /// <summary>
+        /// Both arguments are required; null throws ArgumentNullException.
+        /// </summary>
+        public DbConnectionPool(string poolName, Func<TConnection> factory)
+        {
+            if (poolName == null)
+            {
+                throw new ArgumentNullException(nameof(poolName));
+            }
+
+            if (factory == null)
+            {
+                throw new ArgumentNullException(nameof(factory));
+            }
+        }
+
+        public void Dispose()
+        {
+            // Disposes connections but leaves them on the stack, so a later CloseConnections would
+            // touch disposed objects.
+            lock (underlyingConnections)
+            {
+                foreach (var connection in underlyingConnections)
+                {
+                    connection.Dispose();
+                }
+            }
+        }
+
+        public void CloseConnections()
+        {
+            lock (underlyingConnections)
+            {
+                // Pops as it closes, so the stack is empty afterwards.
+                while (underlyingConnections.Count > 0)
+                {
+                    underlyingConnections.Pop().Close();
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using System.Runtime.Serialization;
+using Brarovo.Front.Api.Attributes.JetBrains;
+
+namespace Brarovo.Front.Api.TorvoNia
+{
+    [DataContract]
+    public sealed class TorvoNiaDataSyncResponse : TorvoNiaResponsePacket
+    {
+    }
+}
