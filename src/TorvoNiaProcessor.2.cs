@@ -120,7 +120,7 @@ namespace Brarovo.Front.Api.TorvoNia
                         var positiveRemainder = Math.Max(0m, serviceGross - groupData.TotalSum - groupData.TotalDiscountSum);
                         return new ChequeSaleEx(
                             serviceItem.Id,
-                            GetPrintableProductName(serviceItem.Service),
+                            GetPrintableProductName(serviceItem.Service, null),
                             serviceItem.Service.Number,
                             serviceGross,
                             1,

@@ -201,7 +201,7 @@ namespace Brarovo.Front.Api.TorvoNia
 					ReportType = 2,
 					StartDate = startDate.ToUnixTime(false) * 1000L,
 					EndDate = endDate.ToUnixTime(false) * 1000L,
-					RequestNumber = TorvoNiaProcessor.GenerateRequestNumber(),
+					RequestNumber = this.GenerateRequestNumber(),
 					CashierId = TorvoNiaConfig.Instance.CashierId
 				};
 				this.XzReport(printReportRequest);
@@ -233,7 +233,7 @@ namespace Brarovo.Front.Api.TorvoNia
 					ReportType = 1,
 					StartDate = startDate.ToUnixTime(false) * 1000L,
 					EndDate = endDate.ToUnixTime(false) * 1000L,
-					RequestNumber = TorvoNiaProcessor.GenerateRequestNumber(),
+					RequestNumber = this.GenerateRequestNumber(),
 					CashierId = TorvoNiaConfig.Instance.CashierId
 				};
 				this.XzReport(printReportRequest);

@@ -288,8 +288,8 @@ namespace Brarovo.Front.Api.TorvoNia
                 }
             }
 
-            chequeExtensions.BeforeCheque.Add(new Document { Markup = beforeCheque });
-            chequeExtensions.AfterCheque.Add(new Document { Markup = afterCheque });
+            chequeExtensions.BeforeCheque.Add(new Data.Print.Document { Markup = beforeCheque });
+            chequeExtensions.AfterCheque.Add(new Data.Print.Document { Markup = afterCheque });
             localChequeExtensions = chequeExtensions;
 
             return new BeforeDoCheckActionResult
