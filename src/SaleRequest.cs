@@ -47,6 +47,7 @@ namespace Brarovo.Front.Api.TorvoNia
     }
 
     [DataContract]
+    [KnownType(typeof(SaleRequestWithCardTransfer))]
     public class TorvoNiaSaleRequest
     {
         [DataMember(Name = "seq")]

@@ -933,6 +933,7 @@ namespace Brarovo.Front.Api.TorvoNia
                             {
                                 var kkmItemDiscount = MoneyUtils.MoneyRound(discount / saleItem.Amount.GetValueOrDefault(), 2);
                                 kkmItemPrice = kkmItemPrice - kkmItemDiscount;
+                                discount = 0;
                             }
 
                             return new SaleItemData

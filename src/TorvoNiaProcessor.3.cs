@@ -106,7 +106,11 @@ namespace Brarovo.Front.Api.TorvoNia {
 		}
 		void TryCloseTcp() {
 			var cTcpRequest = new CloseConnectionRequest();
-			CloseTcp(cTcpRequest);
+			try {
+				CloseTcp(cTcpRequest);
+			} catch(DeviceException ex) {
+				Log.InfoFormat("CloseTcp: {0}", ex.Message);
+			}
 		}
 		LoginResponse Login(LoginRequest request) {
 			return ExecuteOperation<LoginRequest, LoginResponse>(request, TorvoNiaOperationCodes.Login, kkmPasswordHash);

@@ -17,6 +17,7 @@ using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Devices;
 using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.TorvoNia.OrdersStorage;
+using Brarovo.Front.Api.TorvoNia.braratroCard;
 using Brarovo.Front.Api.TorvoNia.Resources;
 using Brarovo.Front.Api.UI;
 
@@ -310,6 +311,14 @@ namespace Brarovo.Front.Api.TorvoNia
 					TorvoNiaProcessor.Log.Info("DirectIo Command :: " + task.Command.Name);
 					this.TryCloseTcp();
 					result = new DirectIoResult(new Brarovo.Front.Api.Data.Device.Results.Document(), "Close TCP Finished");
+				}
+				if (task.Command.Name.ToString() == "braratroCardAuth")
+				{
+					TorvoNiaProcessor.Log.Info("DirectIo Command :: " + task.Command.Name);
+					string token;
+					string error = "braratroCard не настроен";
+					bool authorized = TorvoNiaConfig.Instance.IsBraratroCardConfigured() && new braratroCardPackets().getAccessToken(out token, out error);
+					result = new DirectIoResult(new Brarovo.Front.Api.Data.Device.Results.Document(), authorized ? "braratroCard: авторизация выполнена" : "braratroCard: ошибка авторизации: " + error);
 				}
 			}
 			catch (DeviceException ex)

@@ -185,6 +185,10 @@ namespace Brarovo.Front.Api.TorvoNia
                 $"LogLevel:{TorvoNiaConfig.Instance.LogLevel}, " +
                 $"DebugMode:{PluginHelpers.DebugMode}");
             operationService = PluginContext.Operations;
+            if (TorvoNiaConfig.Instance.VersionMajor != 0 || TorvoNiaConfig.Instance.VersionMinor != 0)
+            {
+                TorvoNiaSerializer.SetVersion(TorvoNiaConfig.Instance.VersionMajor, TorvoNiaConfig.Instance.VersionMinor);
+            }
 
             lock (gate)
             {
