@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Linq;
@@ -17,6 +18,24 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
     /// The in-memory host that every test runs behind, with its folders in a fresh temporary folder,
     /// and the settings of this test domain, read from the plug-in's template.
     /// </summary>
+    internal sealed class TestLog : ILog
+    {
+        public readonly List<string> Lines = new List<string>();
+
+        private void Add(string level, string format, object[] args)
+        {
+            lock (Lines) Lines.Add(level + " " + (args == null || args.Length == 0 ? format : string.Format(format, args)));
+        }
+
+        public void Info(string message) => Add("INFO", message, null);
+        public void InfoFormat(string format, params object[] args) => Add("INFO", format, args);
+        public void Warn(string message) => Add("WARN", message, null);
+        public void WarnFormat(string format, params object[] args) => Add("WARN", format, args);
+        public void Error(string message) => Add("ERROR", message, null);
+        public void Error(string message, Exception exception) => Add("ERROR", message + " " + exception, null);
+        public void ErrorFormat(string format, params object[] args) => Add("ERROR", format, args);
+    }
+
     internal static class TestHost
     {
         public static readonly PaymentType Cash = new PaymentType { Id = Guid.NewGuid(), Name = "Наличные", Kind = PaymentTypeKind.Cash };
@@ -29,7 +48,11 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
             Host.PaymentTypes.Add(Cash);
             Host.PaymentTypes.Add(Card);
             Host.Install();
+            PluginContext.Log = Log;
         }
+
+        /// <summary>What the plug-in logged, kept instead of written to the console.</summary>
+        public static readonly TestLog Log = new TestLog();
 
         public static string Root { get; }
 
@@ -42,13 +65,23 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
             return folder;
         }
 
-        /// <summary>Changes a setting in the cached section that the plug-in reads.</summary>
+        private static readonly Dictionary<string, string> Template = new Dictionary<string, string>();
+
+        /// <summary>Changes a setting in the cached section that the plug-in reads, until Reset.</summary>
         public static void Set(string name, string innerXml)
         {
             var section = (ClientSettingsSection)ConfigurationManager.GetSection("applicationSettings/Brarovo.Front.Api.TorvoNia.Properties.Settings");
+            var setting = section.Settings.Get(name);
+            if (!Template.ContainsKey(name)) Template[name] = setting.Value.ValueXml.InnerXml;
             var value = new XmlDocument().CreateElement("value");
             value.InnerXml = innerXml ?? string.Empty;
-            section.Settings.Get(name).Value.ValueXml = value;
+            setting.Value.ValueXml = value;
+        }
+
+        /// <summary>Puts back the template's value of every setting changed by Set.</summary>
+        public static void Reset()
+        {
+            foreach (var pair in Template.ToList()) Set(pair.Key, pair.Value);
         }
 
         public static string PaymentTypesXml(params (PaymentType type, string kind)[] items)
