@@ -292,7 +292,7 @@ namespace TorvoNiaDevice
             var total = mode == 3 ? paid : Math.Round(items.Sum(i => ItemTotal(i)), 2, MidpointRounding.AwayFromZero);
             if (paid < total) { code = 152; return null; }
             var receipt = Print(mode == 3 ? 3 : 0, total, request);
-            receipt.Cash = cash;
+            receipt.Cash = Math.Max(0m, cash - (paid - total));
             receipt.Card = card;
             receipt.Partial = Amount("partialAmount");
             receipt.Prepayment = Amount("prePaymentAmount");
