@@ -284,12 +284,14 @@ namespace TorvoNiaDevice
             var items = request["items"] as JArray ?? new JArray();
             if (items.Any(i => settings.Departments.All(d => d.Id != (int)i["dep"]))) { code = 151; return null; }
             decimal Amount(string name) => (decimal?)request[name] ?? 0m;
-            var extra = request["extraPrepayment"];
+            // an extra prepayment is a further line of the receipt, paid like the items
+            var extra = request["extraPrepayment"] as JObject;
+            var extraTotal = ((decimal?)extra?["cash"] ?? 0m) + ((decimal?)extra?["card"] ?? 0m);
             var cash = Amount("paidAmount") + ((decimal?)extra?["cash"] ?? 0m);
             var card = Amount("paidAmountCard") + ((decimal?)extra?["card"] ?? 0m);
             var paid = cash + card + Amount("partialAmount") + Amount("prePaymentAmount");
             var mode = (int?)request["mode"] ?? 2;
-            var total = mode == 3 ? paid : Math.Round(items.Sum(i => ItemTotal(i)), 2, MidpointRounding.AwayFromZero);
+            var total = mode == 3 ? paid : Math.Round(items.Sum(i => ItemTotal(i)), 2, MidpointRounding.AwayFromZero) + extraTotal;
             if (paid < total) { code = 152; return null; }
             var receipt = Print(mode == 3 ? 3 : 0, total, request);
             receipt.Cash = Math.Max(0m, cash - (paid - total));
