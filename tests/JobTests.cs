@@ -30,7 +30,7 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
                 WaitFor(() => run.Requests(1).Count > 0);
 
                 Assert.NotNull(PluginHelpers.TorvoNiaContext);
-                Assert.Contains("WARN Нет лицензии на модуль плагина: регистрация обработчика чековых задач запрещена.", TestHost.Log.Lines);
+                Assert.True(TestHost.Log.Has("WARN Нет лицензии на модуль плагина: регистрация обработчика чековых задач запрещена."));
                 Assert.Equal(3, (int)run.Requests(2).Single()["cashier"]);
                 Assert.Single(run.Requests(1));
             }

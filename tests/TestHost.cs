@@ -27,6 +27,11 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
             lock (Lines) Lines.Add(level + " " + (args == null || args.Length == 0 ? format : string.Format(format, args)));
         }
 
+        public bool Has(string text)
+        {
+            lock (Lines) return Lines.Any(line => line.Contains(text));
+        }
+
         public void Info(string message) => Add("INFO", message, null);
         public void InfoFormat(string format, params object[] args) => Add("INFO", format, args);
         public void Warn(string message) => Add("WARN", message, null);
