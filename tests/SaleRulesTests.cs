@@ -101,5 +101,20 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
                 Assert.Equal(new[] { "1001", "1002" }, items.Select(i => (string)i["productCode"]));
             }
         }
+
+        [Fact]
+        public void CardIdIsTransferredWithTheSale()
+        {
+            using (var run = new PluginRun())
+            {
+                TestHost.Set("C16CardIdTransfer", "True");
+                var order = PluginRun.Order(5000m);
+                order.ExternalData["Brarovo.Front.TorvoNia"] = "CARD-16";
+
+                run.Cheque(order);
+
+                Assert.Equal("CARD-16", (string)run.Requests(4).Single()["GuestID"]);
+            }
+        }
     }
 }
