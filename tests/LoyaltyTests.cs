@@ -103,6 +103,22 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
         }
 
         [Fact]
+        public void AuthCommandReportsSuccessAndFailure()
+        {
+            using (var run = new PluginRun())
+            {
+                var command = new Data.Device.Tasks.DirectIoTask(new Data.Device.Results.SupportedCommand("braratroCardAuth", ""));
+
+                var success = run.Processor.DirectIo(command, new User()).Message;
+                TestHost.Set("BraratroCardPassword", "wrong");
+                var failure = run.Processor.DirectIo(command, new User()).Message;
+
+                Assert.Equal("braratroCard: авторизация выполнена", success);
+                Assert.Equal("braratroCard: ошибка авторизации: Неверное имя пользователя или пароль", failure);
+            }
+        }
+
+        [Fact]
         public void FailedCallIsReported()
         {
             Assert.False(Calculate("999", out var sum, out var error));

@@ -44,8 +44,16 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
                 order.Payments.Add(new PaymentItem { Type = new PaymentType { Name = "Бонусы", Kind = PaymentTypeKind.External, PrintCheque = false }, Sum = 1000m });
 
                 run.Cheque(order);
+                TestHost.Set("UseDiscountInKkm", "False");
+                var folded = PluginRun.Product("Хоровац", 2500m, 2m, 4500m);
+                var second = PluginRun.Order(4500m, 0m, "1 Зал", folded);
+                second.Discounts.Add(new DiscountItem { DiscountSumByOrderItemId = { [folded.Id] = 500m } });
+                run.Cheque(second);
 
-                var sale = run.Requests(4).Single();
+                var sale = run.Requests(4)[0];
+                var foldedItem = run.Requests(4)[1]["items"].Single();
+                Assert.Equal(2250m, (decimal)foldedItem["price"]);
+                Assert.Null((decimal?)foldedItem["discount"]);
                 Assert.Equal(2500m, (decimal)sale["items"][0]["price"]);
                 Assert.True((decimal)sale["items"][0]["discount"] > 500m);
                 Assert.Equal(1200m, (decimal)sale["items"][1]["price"]);
