@@ -22,7 +22,7 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
 
             Assert.Equal(new byte[] { 0xD5, 0x80, 0xD4, 0xB4, 0xD5, 0x84, 0, 6, 11, 0 }, packet.Take(10).ToArray());
             Assert.Equal(packet.Length - 12, (packet[10] << 8) | packet[11]);
-            var json = Encoding.UTF8.GetString(TestHost.TripleDes(false, packet.Skip(12).ToArray(), Key));
+            var json = Encoding.UTF8.GetString(TorvoNiaDevice.RegisterServer.TripleDes(false, packet.Skip(12).ToArray(), Key));
             Assert.Contains("\"seq\":7", json);
             Assert.Contains("12.5", json);
         }

@@ -3,11 +3,11 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
 using Brarovo.Front.Api.Data.Payments;
 using Brarovo.Front.Api.Host;
+using TorvoNiaDevice;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -95,18 +95,10 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
                 $"<Item><Id>{i.type.Id}</Id><Name>{i.type.Name}</Name><UseExtPos>true</UseExtPos><PaymentType>{i.kind}</PaymentType></Item>")) + "</PaymentTypes>";
         }
 
-        public static byte[] TripleDes(bool encrypt, byte[] data, byte[] key)
-        {
-            using (var des = new TripleDESCryptoServiceProvider { Key = key, Mode = CipherMode.ECB, Padding = PaddingMode.PKCS7 })
-            {
-                return (encrypt ? des.CreateEncryptor() : des.CreateDecryptor()).TransformFinalBlock(data, 0, data.Length);
-            }
-        }
-
         /// <summary>A register's answer: version, program version, code, payload length, reserved bytes, payload.</summary>
         public static byte[] Answer(short code, string json, byte[] key)
         {
-            var payload = json == null ? new byte[0] : TripleDes(true, Encoding.UTF8.GetBytes(json), key);
+            var payload = json == null ? new byte[0] : RegisterServer.TripleDes(true, Encoding.UTF8.GetBytes(json), key);
             var header = new byte[] { 0, 6, 1, 2, 3, (byte)(code >> 8), (byte)code, (byte)(payload.Length >> 8), (byte)payload.Length, 0, 0 };
             return header.Concat(payload).ToArray();
         }

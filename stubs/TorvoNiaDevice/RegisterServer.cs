@@ -136,7 +136,7 @@ namespace TorvoNiaDevice
             return buffer;
         }
 
-        private static byte[] TripleDes(bool encrypt, byte[] data, byte[] key)
+        public static byte[] TripleDes(bool encrypt, byte[] data, byte[] key)
         {
             using (var des = new TripleDESCryptoServiceProvider { Key = key, Mode = CipherMode.ECB, Padding = PaddingMode.PKCS7 })
             {
