@@ -317,7 +317,7 @@ namespace Brarovo.Front.Api.TorvoNia
 					TorvoNiaProcessor.Log.Info("DirectIo Command :: " + task.Command.Name);
 					string token;
 					string error = "braratroCard не настроен";
-					bool authorized = TorvoNiaConfig.Instance.IsBraratroCardConfigured() && new braratroCardPackets().getAccessToken(out token, out error);
+					bool authorized = TorvoNiaConfig.Instance.IsBraratroCardConfigured() && new braratroCardPackets().getAccessToken(out token, out error) && !string.IsNullOrEmpty(token);
 					result = new DirectIoResult(new Brarovo.Front.Api.Data.Device.Results.Document(), authorized ? "braratroCard: авторизация выполнена" : "braratroCard: ошибка авторизации: " + error);
 				}
 			}

@@ -84,7 +84,8 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
                 Assert.Equal(5500m, (decimal)sales[0]["paidAmount"]);
                 Assert.Equal(new[] { 3, 2 }, sales.Skip(1).Select(s => (int)s["mode"]));
                 Assert.Equal(new[] { 500m, 5500m }, sales.Skip(1).Select(s => (decimal)s["paidAmount"]));
-                Assert.Equal(new[] { 5000m, 500m, 4500m }, run.Server.Receipts.Select(r => r.Total));
+                Assert.Equal(new[] { 4500m, 4500m }, sales.Where(s => (int)s["mode"] == 2)
+                    .Select(s => s["items"].Sum(i => (decimal)i["price"] * (decimal)i["qty"] - (decimal)i["discount"])));
             }
         }
 
@@ -112,9 +113,13 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
                 var success = run.Processor.DirectIo(command, new User()).Message;
                 TestHost.Set("BraratroCardPassword", "wrong");
                 var failure = run.Processor.DirectIo(command, new User()).Message;
+                TestHost.Set("BraratroCardPassword", "secret");
+                service.Dispose();
+                var noService = run.Processor.DirectIo(command, new User()).Message;
 
                 Assert.Equal("braratroCard: авторизация выполнена", success);
                 Assert.Equal("braratroCard: ошибка авторизации: Неверное имя пользователя или пароль", failure);
+                Assert.StartsWith("braratroCard: ошибка авторизации", noService);
             }
         }
 
