@@ -47,7 +47,6 @@ namespace Brarovo.Front.Api.TorvoNia
     }
 
     [DataContract]
-    [KnownType(typeof(SaleRequestWithCardTransfer))]
     public class TorvoNiaSaleRequest
     {
         [DataMember(Name = "seq")]

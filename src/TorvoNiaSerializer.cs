@@ -147,7 +147,7 @@ namespace Brarovo.Front.Api.TorvoNia
             }
 
             var jsonStream = new MemoryStream();
-            new DataContractJsonSerializer(typeof(TRequest)).WriteObject(jsonStream, graph);
+            new DataContractJsonSerializer(graph.GetType()).WriteObject(jsonStream, graph);
             var jsonBytes = jsonStream.ToArray();
             Log.InfoFormat("Request: {0}", DeviceEncoding.GetString(jsonBytes));
 

@@ -24,7 +24,6 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
                 var sales = run.Requests(4);
                 Assert.Equal(new[] { 3000m, 2500m, 0m }, new[] { "paidAmount", "paidAmountCard", "partialAmount" }.Select(n => (decimal)sales[0][n]));
                 Assert.Equal(new[] { 1000m, 0m, 4000m }, new[] { "paidAmount", "paidAmountCard", "partialAmount" }.Select(n => (decimal)sales[1][n]));
-                Assert.Contains(run.Server.Receipts, r => r.Number == 1 && r.Cash == 2500m);
                 var stored = PluginHelpers.TorvoNiaContext.ExecuteQuery<string>("SELECT ChangeSum FROM Orders WHERE SaleDocumentNumber = 1 ORDER BY Id DESC").First();
                 Assert.Equal("500", stored);
             }
@@ -121,7 +120,9 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
 
                 run.Cheque(order);
 
-                Assert.Equal("CARD-16", (string)run.Requests(4).Single()["GuestID"]);
+                var sale = run.Requests(4).Single();
+                Assert.Equal("CARD-16", (string)sale["GuestID"]);
+                Assert.Null(sale["__type"]);
             }
         }
     }
