@@ -1,7 +1,8 @@
-// Stand-in loyalty card service: starts CardService from a data file and serves until its
-// standard input closes or a line "quit" is typed.
+// Stand-in loyalty card service: starts CardService from a data file and serves until a line
+// "quit" is typed or the process is stopped.
 using System;
 using System.IO;
+using System.Threading;
 using Newtonsoft.Json;
 
 namespace BraratroCard
@@ -20,8 +21,10 @@ namespace BraratroCard
             {
                 Console.WriteLine("Сервис карт слушает {0}", service.Url);
                 string line;
-                while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
+                while ((line = Console.ReadLine()) == null || line.Trim() != "quit")
                 {
+                    // standard input ended (started in the background): serve until the process is stopped
+                    if (line == null) Thread.Sleep(Timeout.Infinite);
                 }
                 foreach (var call in service.Calls) Console.WriteLine(call);
             }

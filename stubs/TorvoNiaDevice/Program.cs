@@ -1,7 +1,8 @@
-// Stand-in fiscal register: starts RegisterServer from a settings file and serves until its
-// standard input closes or a line "quit" is typed.
+// Stand-in fiscal register: starts RegisterServer from a settings file and serves until a line
+// "quit" is typed or the process is stopped.
 using System;
 using System.IO;
+using System.Threading;
 using Newtonsoft.Json;
 
 namespace TorvoNiaDevice
@@ -17,8 +18,10 @@ namespace TorvoNiaDevice
             {
                 Console.WriteLine("Регистратор слушает 127.0.0.1:{0}", server.Port);
                 string line;
-                while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
+                while ((line = Console.ReadLine()) == null || line.Trim() != "quit")
                 {
+                    // standard input ended (started in the background): serve until the process is stopped
+                    if (line == null) Thread.Sleep(Timeout.Infinite);
                 }
             }
             return 0;

@@ -63,6 +63,7 @@ namespace TorvoNiaDevice
     {
         private static readonly byte[] Magic = { 0xD5, 0x80, 0xD4, 0xB4, 0xD5, 0x84 };
         private static readonly int[] SessionOperations = { 3, 4, 6, 10 };
+        private static readonly int[] SessionKeyOnly = { 4, 6, 10 };
         private readonly RegisterSettings settings;
         private readonly byte[] passwordKey;
         private readonly TcpListener listener;
@@ -168,9 +169,11 @@ namespace TorvoNiaDevice
         {
             var operation = header[8];
             if (!header.Take(6).SequenceEqual(Magic)) return Answer(103, null, null);
-            var key = passwordKey;
-            var request = Open(payload, passwordKey);
-            if (request == null && operation != 1 && operation != 2)
+            // sale, refund and receipt lookup open with the session key only, list and login with the
+            // password key only, the other operations with either
+            var key = SessionKeyOnly.Contains(operation) ? sessionKey : passwordKey;
+            var request = Open(payload, key);
+            if (request == null && operation != 1 && operation != 2 && !SessionKeyOnly.Contains(operation))
             {
                 key = sessionKey;
                 request = Open(payload, sessionKey);
