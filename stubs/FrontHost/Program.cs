@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
 using Brarovo.Front.Api.Attributes;
+using Brarovo.Front.Api.Data.Device;
 using Brarovo.Front.Api.Data.Device.Results;
 using Brarovo.Front.Api.Data.Device.Settings;
 using Brarovo.Front.Api.Data.Device.Tasks;
@@ -113,6 +114,12 @@ namespace FrontHost
 
         private void Execute(string[] words)
         {
+            // the POS sends these only to a running device
+            if (new[] { "open", "cheque", "payin", "payout", "x", "z" }.Contains(words[0]) && register.GetDeviceInfo().State != State.Running)
+            {
+                Console.WriteLine("Устройство не запущено");
+                return;
+            }
             switch (words[0])
             {
                 case "info":
