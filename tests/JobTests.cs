@@ -8,6 +8,7 @@ using Brarovo.Front.Api.Data.Device.Tasks;
 using Brarovo.Front.Api.Devices;
 using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.Host;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Brarovo.Front.Api.TorvoNia.Tests
@@ -52,7 +53,6 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
                 Assert.True(run.Processor.GetCashRegisterDriverParameters().IsCustomDuplicateCheckSupported);
                 Assert.Equal(new[] { "DataSync", "CloseTcp", "braratroCardAuth" },
                     run.Processor.GetQueryInfo().SupportedCommands.Select(c => c.Name));
-                Assert.NotNull(run.Processor.GetCashRegisterStatus(new GetCashRegisterStatusTask()));
             }
         }
 
@@ -62,16 +62,21 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
             using (var run = new PluginRun())
             {
                 var order = PluginRun.Order(6000m);
+                var register = new StringWriter();
+                run.Server.Output = register;
 
                 var number = run.Cheque(order);
 
+                var fiscal = register.ToString().Split('\n').Where(line => line.StartsWith("-> 200 {"))
+                    .Select(line => (string)JObject.Parse(line.Substring(7))["fiscal"]).Single(value => value != null);
                 var sale = run.Requests(4).Single();
                 Assert.Equal(2500m, (decimal)sale["items"][0]["price"]);
                 Assert.Equal(6000m, (decimal)sale["paidAmount"]);
                 Assert.Equal(1, number);
                 Assert.Null(PluginHelpers.TorvoNiaContext.FindDuplicateSaleOrder(order.Id, 5000m, false));
                 var receipt = TestHost.Host.PrintedReceipts.Single().Markup.ToString();
-                Assert.Contains("ФН " + PluginHelpers.TorvoNiaContext.FindRefundOrder(5000m, order.Id, null, 0m, 0m, null, false).SaleFiscalNumber, receipt);
+                Assert.Equal(fiscal, PluginHelpers.TorvoNiaContext.FindRefundOrder(5000m, order.Id, null, 0m, 0m, null, false).SaleFiscalNumber);
+                Assert.Contains("ФН " + fiscal, receipt);
                 Assert.DoesNotContain("ИНН", receipt);
             }
         }

@@ -20,7 +20,7 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
         private static readonly Guid OrderId = Guid.NewGuid();
 
         /// <summary>An Orders table of the SQL Compact era, money as decimals and as legacy text, without the newer columns.</summary>
-        private static string Sdf(string folder, string name = "TorvoNiaOrders_009.sdf", string extraColumn = "", string prize = "0", string columns = Columns)
+        private static string Sdf(string folder, string name = "TorvoNiaOrders_009.sdf", string extraColumn = "", int prize = 0, string columns = Columns)
         {
             var path = Path.Combine(folder, name);
             using (var connection = new SQLiteConnection("Data Source=" + path + ";Pooling=False"))
@@ -30,8 +30,9 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
                 command.CommandText = "CREATE TABLE Orders (" + columns + extraColumn + "); " +
                     "INSERT INTO Orders (Id, OrderId, TaxType, RegistrationNumber, SaleDocumentNumber, Inn, DateTime, SaleFiscalNumber, Prize, TotalSum, " +
                     "ChangeSum, VatSum, Sum, BraratroSaleCompleted, BraratroRefundCompleted, CashSum, CardSum, IsPrepayment, BraratroOrderNumber, EditTimeStamp) " +
-                    "VALUES (1, @order, 1, '63211234', 5, '02512345', 1700000000000, 'F5', " + prize + ", 5300.00, 700, '0.00', '5300.50', 1, 0, '6000.00', 0, 0, 9, 1700000000)";
+                    "VALUES (1, @order, 1, '63211234', 5, '02512345', 1700000000000, 'F5', @prize, 5300.00, 700, '0.00', '5300.50', 1, 0, '6000.00', 0, 0, 9, 1700000000)";
                 command.Parameters.AddWithValue("@order", OrderId.ToString());
+                command.Parameters.AddWithValue("@prize", prize);
                 command.ExecuteNonQuery();
             }
             return path;
@@ -107,9 +108,9 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
         }
 
         [Theory]
-        [InlineData(", Foo int", "bit", "0", "Unknown source columns would be lost: Foo")]
-        [InlineData("", "tinyint", "2", "Invalid boolean in Prize")]
-        public void ConversionRefusesWhatItWouldLoseOrMisread(string extraColumn, string prizeType, string prize, string error)
+        [InlineData(", Foo int", "bit", 0, "Unknown source columns would be lost: Foo")]
+        [InlineData("", "tinyint", 2, "Invalid boolean in Prize")]
+        public void ConversionRefusesWhatItWouldLoseOrMisread(string extraColumn, string prizeType, int prize, string error)
         {
             var folder = TestHost.NewFolder();
             var source = Sdf(folder, extraColumn: extraColumn, prize: prize, columns: Columns.Replace("Prize bit", "Prize " + prizeType));

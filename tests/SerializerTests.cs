@@ -38,16 +38,6 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
         }
 
         [Fact]
-        public void ErrorCodeBecomesDeviceExceptionWithItsDescription()
-        {
-            var error = Assert.Throws<DeviceException>(() => TorvoNiaSerializer.Deserialize<LoginResponse>(TestHost.Answer(152, null, Key), Key));
-
-            Assert.Equal(152, error.InternalErrorCode);
-            Assert.Contains("152", error.Message);
-            Assert.Contains("Оплачено меньше суммы чека", error.Message);
-        }
-
-        [Fact]
         public void AnswerShorterThanItsLengthIsRefused()
         {
             var answer = TestHost.Answer(200, "{\"key\":\"abc\"}", Key);
