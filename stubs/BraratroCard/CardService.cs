@@ -1,5 +1,5 @@
 // Stand-in loyalty card service (a billing service, so a plain stand-in): a small HTTP server on
-// 127.0.0.1 answering the four calls that the plug-in makes, from a data file of guests' wallets
+// 127.0.0.1 answering the three calls that the plug-in makes, from a data file of guests' wallets
 // and orders' applicable campaigns. Tokens are made at each sign-in and checked on every call.
 using System;
 using System.Collections.Generic;
@@ -131,12 +131,6 @@ namespace BraratroCard
                             new JProperty("walletInfos", c.WalletInfos == null ? null : new JArray(c.WalletInfos.Select(w =>
                                 new JObject(new JProperty("id", w.Id), new JProperty("name", w.Name))))),
                             new JProperty("refill", c.Refill == null ? null : new JObject(new JProperty("sum", c.Refill))))))));
-                case "/api/v2/getRefillSum":
-                    var orderId = (string)call["orderId"];
-                    return new JObject(new JProperty("orderId", orderId),
-                        new JProperty("bonusProgramResults", new JArray(Campaigns(orderId).Where(c => c.Refill != null).Select(c =>
-                            new JObject(new JProperty("marketingCampaignId", c.Id), new JProperty("refillSum", c.Refill),
-                                new JProperty("walletId", c.WalletId ?? c.WalletInfos?.FirstOrDefault()?.Id))))));
                 default:
                     status = 404;
                     return Error(status, "Неизвестный метод " + path);

@@ -102,7 +102,6 @@ namespace Brarovo.Front.Api.Data.Orders
     public enum PaymentStatus
     {
         Active,
-        Processed,
         Deleted
     }
 
@@ -230,15 +229,12 @@ namespace Brarovo.Front.Api.Data.View
 {
     public enum ButtonWidth
     {
-        Small,
-        Medium,
-        Large
+        Medium
     }
 
     public enum NumericInputMode
     {
-        Normal,
-        Password
+        Normal
     }
 
     public sealed class ExtendedInputDialogSettings

@@ -43,8 +43,6 @@ namespace Brarovo.Front.Api.Data.Device.Settings
 
     public sealed class FiscalRegisterPaymentType
     {
-        public Guid Id { get; set; }
-        public string Name { get; set; }
     }
 
     public class DeviceSettings
@@ -68,8 +66,6 @@ namespace Brarovo.Front.Api.Data.Device.Results
 {
     public sealed class FiscalRegisterTaxItem
     {
-        public string Name { get; set; }
-        public decimal Rate { get; set; }
     }
 
     /// <summary>A document that a device returns; it holds nothing that the plug-in reads.</summary>
@@ -98,11 +94,9 @@ namespace Brarovo.Front.Api.Data.Device.Results
             Document document)
         {
             DocumentNumber = documentNumber;
-            BillNumber = billNumber;
         }
 
         public int? DocumentNumber { get; }
-        public int? BillNumber { get; }
     }
 
     public sealed class CashRegisterStatus
@@ -139,11 +133,9 @@ namespace Brarovo.Front.Api.Data.Device.Results
 
         public DirectIoResult(Document document, string message)
         {
-            Document = document;
             Message = message;
         }
 
-        public Document Document { get; }
         public string Message { get; }
     }
 

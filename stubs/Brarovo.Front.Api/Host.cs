@@ -43,34 +43,18 @@ namespace Brarovo.Front.Api.Host
         public void ErrorFormat(string format, params object[] args) => Write("ERROR", Format(format, args));
     }
 
-    /// <summary>An observable that the host raises by hand.</summary>
-    public sealed class Subject<T> : IObservable<T>
+    /// <summary>An observable of host events that this host never raises: a subscription receives nothing.</summary>
+    public sealed class SilentObservable<T> : IObservable<T>, IDisposable
     {
-        private readonly List<IObserver<T>> observers = new List<IObserver<T>>();
+        public IDisposable Subscribe(IObserver<T> observer) => this;
 
-        public IDisposable Subscribe(IObserver<T> observer)
+        public void Dispose()
         {
-            observers.Add(observer);
-            return new Subscription(() => observers.Remove(observer));
-        }
-
-        public void Raise(T value)
-        {
-            foreach (var observer in observers.ToArray())
-                observer.OnNext(value);
-        }
-
-        private sealed class Subscription : IDisposable
-        {
-            private readonly Action dispose;
-            public Subscription(Action dispose) { this.dispose = dispose; }
-            public void Dispose() => dispose();
         }
     }
 
     public sealed class Credentials : ICredentials
     {
-        public string Pin { get; set; }
     }
 
     public sealed class Restaurant : IRestaurant
@@ -84,10 +68,6 @@ namespace Brarovo.Front.Api.Host
         {
             ConfigsDirectory = configsDirectory;
             DataDirectory = dataDirectory;
-            Restaurant = new Restaurant
-            {
-                Currency = new CurrencySettings { FormatInfo = CultureInfo.InvariantCulture.NumberFormat, MinimumDenomination = 0.01m }
-            };
         }
 
         public string ConfigsDirectory { get; set; }
@@ -95,16 +75,11 @@ namespace Brarovo.Front.Api.Host
         public Dictionary<Guid, IOrder> Orders { get; } = new Dictionary<Guid, IOrder>();
         public Dictionary<Guid, IClient> Clients { get; } = new Dictionary<Guid, IClient>();
         public List<IPaymentType> PaymentTypes { get; } = new List<IPaymentType>();
-        public Restaurant Restaurant { get; set; }
         public List<Document> PrintedReceipts { get; } = new List<Document>();
-        public List<string> ErrorMessages { get; } = new List<string>();
-
-        public Subject<(CultureInfo currentCulture, CultureInfo currentUiCulture)> CultureChanges { get; } =
-            new Subject<(CultureInfo currentCulture, CultureInfo currentUiCulture)>();
-        public Subject<(IReceiptPrinter printer, IViewManager viewManager)> SessionOpenings { get; } =
-            new Subject<(IReceiptPrinter printer, IViewManager viewManager)>();
-        public Subject<(IReceiptPrinter printer, IViewManager viewManager)> SessionClosings { get; } =
-            new Subject<(IReceiptPrinter printer, IViewManager viewManager)>();
+        private readonly Restaurant restaurant = new Restaurant
+        {
+            Currency = new CurrencySettings { FormatInfo = CultureInfo.InvariantCulture.NumberFormat, MinimumDenomination = 0.01m }
+        };
 
         /// <summary>Points PluginContext at this host, with a console log.</summary>
         public void Install()
@@ -127,7 +102,6 @@ namespace Brarovo.Front.Api.Host
 
         public void AddErrorMessage(string message, string source, TimeSpan? duration)
         {
-            ErrorMessages.Add(message);
             Console.WriteLine("[СООБЩЕНИЕ {0}] {1}", source, message);
         }
 
@@ -135,11 +109,11 @@ namespace Brarovo.Front.Api.Host
 
         public IClient TryGetClientById(Guid clientId) => Clients.TryGetValue(clientId, out var client) ? client : null;
 
-        public ICredentials AuthenticateByPin(string pin) => new Credentials { Pin = pin };
+        public ICredentials AuthenticateByPin(string pin) => new Credentials();
 
         public ICredentials GetDefaultCredentials() => new Credentials();
 
-        public IRestaurant GetHostRestaurant() => Restaurant;
+        public IRestaurant GetHostRestaurant() => restaurant;
 
         public IReadOnlyList<IPaymentType> GetPaymentTypes() => PaymentTypes;
 
@@ -170,9 +144,12 @@ namespace Brarovo.Front.Api.Host
             Console.WriteLine("=== Конец печати ===");
         }
 
-        public IObservable<(CultureInfo currentCulture, CultureInfo currentUiCulture)> CurrentCultureChanged => CultureChanges;
-        public IObservable<(IReceiptPrinter printer, IViewManager viewManager)> CafeSessionOpening => SessionOpenings;
-        public IObservable<(IReceiptPrinter printer, IViewManager viewManager)> CafeSessionClosing => SessionClosings;
+        public IObservable<(CultureInfo currentCulture, CultureInfo currentUiCulture)> CurrentCultureChanged { get; } =
+            new SilentObservable<(CultureInfo currentCulture, CultureInfo currentUiCulture)>();
+        public IObservable<(IReceiptPrinter printer, IViewManager viewManager)> CafeSessionOpening { get; } =
+            new SilentObservable<(IReceiptPrinter printer, IViewManager viewManager)>();
+        public IObservable<(IReceiptPrinter printer, IViewManager viewManager)> CafeSessionClosing { get; } =
+            new SilentObservable<(IReceiptPrinter printer, IViewManager viewManager)>();
 
         public string GetConfigsDirectoryPath() => ConfigsDirectory;
         public string GetDataStorageDirectoryPath() => DataDirectory;

@@ -42,9 +42,8 @@ namespace Brarovo.Front.Api.Host
         public decimal Sum { get; set; }
         public bool IsPrepay { get; set; }
         public PaymentStatus Status { get; set; }
-        public bool IsCredit { get; set; }
         IPaymentType IPaymentItem.Type => Type;
-        PaymentItemAdditionalData IPaymentItem.AdditionalData => IsCredit ? new CreditPaymentItemAdditionalData() : null;
+        PaymentItemAdditionalData IPaymentItem.AdditionalData => null;
     }
 
     public sealed class OrderType : IOrderType
