@@ -247,7 +247,7 @@ namespace Brarovo.Front.Api.TorvoNia {
 				}
 
 
-				if(ex.InternalErrorCode == 105L) {
+				else if(ex.InternalErrorCode == 105L) {
 					Log.Warn("JSON format error");
 					sessionKey = null;
 					TryLoginIfNeeded(TorvoNiaConfig.Instance.CashierId, TorvoNiaConfig.Instance.CashierPin);
@@ -255,21 +255,21 @@ namespace Brarovo.Front.Api.TorvoNia {
 				}
 
 
-				if(ex.InternalErrorCode == 101L) {
+				else if(ex.InternalErrorCode == 101L) {
 					Log.Warn("Error (101) :: Session key error. Try to get new key");
 					sessionKey = null;
 					TryCloseTcp();
 					TryLoginIfNeeded(TorvoNiaConfig.Instance.CashierId, TorvoNiaConfig.Instance.CashierPin);
 				}
 
-				if(ex.InternalErrorCode == 105L) {
+				else if(ex.InternalErrorCode == 105L) {
 					Log.Warn("Error (105) :: JSON operation Error");
 					sessionKey = null;
 					TryCloseTcp();
 					TryLoginIfNeeded(TorvoNiaConfig.Instance.CashierId, TorvoNiaConfig.Instance.CashierPin);
 				}
 
-				if(ex.InternalErrorCode == 105L) {
+				else if(ex.InternalErrorCode == 500L) {
 					Log.Warn("Error (500) :: Generic Error");
 					sessionKey = null;
 					TryCloseTcp();
@@ -283,7 +283,7 @@ namespace Brarovo.Front.Api.TorvoNia {
 				}
 			}
 			try {
-				return ExecuteOperation<TRequest, TResult>(request, operationCode, sessionKey);
+				return ExecuteOperation<TRequest, TResult>(request, operationCode, key == kkmPasswordHash ? key : sessionKey);
 			} catch(DeviceException ex2) {
 				throw new DeviceException(ex2.Message);
 			}
@@ -297,7 +297,7 @@ namespace Brarovo.Front.Api.TorvoNia {
 				useExtPos = sr.UseExtPos;
 			}
 
-			var isSaleLike = (request is TorvoNiaSaleRequest) || (request is TorvoNiaSaleRequest);
+			var isSaleLike = (request is TorvoNiaSaleRequest) || (request is RefundRequest);
 			var repeat = isSaleLike && TorvoNiaConfig.Instance.KkmRepeatRequest;
 			var maxAttempts = repeat ? 2 : 1;
 

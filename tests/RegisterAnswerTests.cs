@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Brarovo.Front.Api.Exceptions;
+using Brarovo.Front.Api.Host;
 using TorvoNiaDevice;
 using Xunit;
 
@@ -13,7 +14,7 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
     public class RegisterAnswerTests
     {
         [Fact]
-        public void SessionLostInARestartIsRenewedForTheNextCheque()
+        public void SessionLostInARestartIsRenewedAndTheChequeRepeated()
         {
             using (var run = new PluginRun())
             {
@@ -22,12 +23,30 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
                 run.Server.Dispose();
                 run.Server = new RegisterServer(PluginRun.Register().With(s => s.Port = port));
 
-                var error = Assert.Throws<DeviceException>(() => run.Cheque(PluginRun.Order(5000m)));
                 run.Cheque(PluginRun.Order(5000m));
 
-                Assert.Contains("(102)", error.Message);
                 Assert.Single(run.Requests(2));
                 Assert.Single(run.Server.Receipts);
+            }
+        }
+
+        [Fact]
+        public void PasswordKeyOperationIsRepeatedWithThePasswordKeyAfterASync()
+        {
+            using (var proxy = new FaultyProxy())
+            using (var run = new PluginRun(port: proxy.Port))
+            {
+                proxy.Target = run.Server.Port;
+                run.Cheque(PluginRun.Order(5000m));
+                run.Server.Dispose();
+                run.Server = new RegisterServer(PluginRun.Register());
+                proxy.Target = run.Server.Port;
+                proxy.ReportFaults = 1;
+
+                run.Processor.DoXReport(new Data.Device.Tasks.XReportTask(), new User(), run.View);
+
+                Assert.Single(run.Requests(14));
+                Assert.Single(run.Requests(9));
             }
         }
 
@@ -60,7 +79,7 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
             }
         }
 
-        /// <summary>Passes packets to the register, answering the first sales with 105 instead.</summary>
+        /// <summary>Passes packets to the register, answering the first sales with 105 and the first reports with 155 instead.</summary>
         private sealed class FaultyProxy : IDisposable
         {
             private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
@@ -83,6 +102,7 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
             public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
             public int Target { get; set; }
             public int SaleFaults { get; set; }
+            public int ReportFaults { get; set; }
 
             private static byte[] Read(NetworkStream stream, int count)
             {
@@ -98,9 +118,9 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
                     var stream = client.GetStream();
                     var header = Read(stream, 12);
                     var request = header.Concat(Read(stream, (header[10] << 8) | header[11])).ToArray();
-                    if (header[8] == 4 && SaleFaults-- > 0)
+                    if ((header[8] == 4 && SaleFaults-- > 0) || (header[8] == 9 && ReportFaults-- > 0))
                     {
-                        var fault = new byte[] { 0, 6, 1, 0, 0, 0, 105, 0, 0, 0, 0 };
+                        var fault = new byte[] { 0, 6, 1, 0, 0, 0, (byte)(header[8] == 4 ? 105 : 155), 0, 0, 0, 0 };
                         stream.Write(fault, 0, fault.Length);
                         return;
                     }
