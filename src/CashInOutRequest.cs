@@ -16,6 +16,6 @@ namespace Brarovo.Front.Api.TorvoNia
         public int IsCashIn;
 
         [DataMember(Name = "description")]
-        public int Description;
+        public string Description;
     }
 }

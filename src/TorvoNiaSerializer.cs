@@ -272,11 +272,11 @@ namespace Brarovo.Front.Api.TorvoNia
             return result.ToArray();
         }
 
-        public static int FindBytes(byte[] src, byte[] find)
+        public static int FindBytes(byte[] src, byte[] find, int startIndex = 0)
         {
             var position = -1;
             var matched = 0;
-            for (var i = 0; i < src.Length; i++)
+            for (var i = startIndex; i < src.Length; i++)
             {
                 if (src[i] == find[matched])
                 {
@@ -287,12 +287,9 @@ namespace Brarovo.Front.Api.TorvoNia
                     }
                     matched++;
                 }
-                else if (src[i] == find[0])
-                {
-                    matched = 1;
-                }
                 else
                 {
+                    i -= matched;
                     matched = 0;
                 }
             }
@@ -312,9 +309,9 @@ namespace Brarovo.Front.Api.TorvoNia
                 Buffer.BlockCopy(source, 0, result, 0, position);
                 Buffer.BlockCopy(repl, 0, result, position, repl.Length);
                 Buffer.BlockCopy(source, position + search.Length, result, position + repl.Length, source.Length - (position + search.Length));
-                position = FindBytes(result, search);
+                position = FindBytes(result, search, position + repl.Length);
             }
-            return result;
+            return result ?? src;
         }
 
         private static byte[] TransformTripleDes(bool toEncrypt, byte[] data, byte[] key)

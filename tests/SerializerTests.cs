@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using Brarovo.Front.Api.Exceptions;
 using Xunit;
 
@@ -17,7 +18,7 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
         [Fact]
         public void RequestPacketHasHeaderOperationLengthAndEncryptedJson()
         {
-            var packet = TorvoNiaSerializer.Serialize(new CashInOutRequest { RequestNumber = 7, Amount = 12.5m, IsCashIn = 1 },
+            var packet = TorvoNiaSerializer.Serialize(new CashInOutRequest { RequestNumber = 7, Amount = 12.5m, IsCashIn = 1, Description = "Размен" },
                 TorvoNiaOperationCodes.CashInOut, Key);
 
             Assert.Equal(new byte[] { 0xD5, 0x80, 0xD4, 0xB4, 0xD5, 0x84, 0, 6, 11, 0 }, packet.Take(10).ToArray());
@@ -25,6 +26,17 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
             var json = Encoding.UTF8.GetString(TorvoNiaDevice.RegisterServer.TripleDes(false, packet.Skip(12).ToArray(), Key));
             Assert.Contains("\"seq\":7", json);
             Assert.Contains("12.5", json);
+            Assert.Contains("\"description\":\"Размен\"", json);
+        }
+
+        [Fact]
+        public void ReplaceBytesKeepsDataWithoutThePatternAndDoublesAnEscapeByteOnce()
+        {
+            Assert.Equal(new byte[] { 1, 2, 3 }, TorvoNiaSerializer.ReplaceBytes(new byte[] { 1, 2, 3 }, new byte[] { 9 }, new byte[] { 8 }));
+            var doubling = Task.Run(() => TorvoNiaSerializer.ReplaceBytes(new byte[] { 1, 0x7D, 2, 0x7D }, new byte[] { 0x7D }, new byte[] { 0x7D, 0x7D }));
+
+            Assert.True(doubling.Wait(5000));
+            Assert.Equal(new byte[] { 1, 0x7D, 0x7D, 2, 0x7D, 0x7D }, doubling.Result);
         }
 
         [Fact]
