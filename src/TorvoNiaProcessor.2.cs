@@ -360,7 +360,7 @@ namespace Brarovo.Front.Api.TorvoNia
                     else
                     {
                         Log.WarnFormat("Wrong braratroCard auth. Please check your configuration. Error: " + error);
-                        viewManager.ShowClosePopup("Ошибка braratroCard", "Пожалуйста, проверьте настройки braratroCard. Ошибка: " + error);
+                        viewManager?.ShowClosePopup("Ошибка braratroCard", "Пожалуйста, проверьте настройки braratroCard. Ошибка: " + error);
                     }
                 }
                 else
@@ -783,8 +783,9 @@ namespace Brarovo.Front.Api.TorvoNia
                             var fiscalSum = saleItem.Sum.GetValueOrDefault() - saleItem.DistributedNonFiscalPaymentSum;
                             var fullItemSum = saleItem.Sum.GetValueOrDefault();
                             var saleDepartment = department;
+                            var saleExtraInfo = extraInfo;
                             var itemAmount = MoneyUtils.MoneyRound(saleItem.Amount.GetValueOrDefault(), 3);
-                            var saleAdgCode = GetAdgCode(saleItem, extraInfo);
+                            var saleAdgCode = GetAdgCode(saleItem, saleExtraInfo);
                             if (TorvoNiaConfig.Instance.UseDepartmentFromKitchenName)
                             {
                                 Log.InfoFormat($"UseDepartmentFromKitchenName = {TorvoNiaConfig.Instance.UseDepartmentFromKitchenName}, Kitchen Name = {saleItem.CookingPlaceName}");
@@ -801,16 +802,16 @@ namespace Brarovo.Front.Api.TorvoNia
                                 if (e.Success)
                                 {
                                     saleAdgCode = GetAdgCode(saleItem, e.Value);
-                                    extraInfo = e.Value;
+                                    saleExtraInfo = e.Value;
                                 }
-                                Log.InfoFormat($"department = {saleDepartment}, extraInfo = {extraInfo}, saleAdgCode = {saleAdgCode}");
+                                Log.InfoFormat($"department = {saleDepartment}, extraInfo = {saleExtraInfo}, saleAdgCode = {saleAdgCode}");
                             }
                             var fullName = saleItem.Name.ToString();
                             Log.InfoFormat($"Processing sale item: name={saleItem.Name}, fullName={fullName}, code={saleItem.Code}, " +
                                 $"department={saleDepartment}, price={saleItem.Price.GetValueOrDefault()}, " +
                                 $"amount={itemAmount}, sum={saleItem.Sum.GetValueOrDefault()}, " +
                                 $"isServiceItem={saleItem.IsServiceItem}");
-                            var productCode = GetProdCode(saleItem, extraInfo);
+                            var productCode = GetProdCode(saleItem, saleExtraInfo);
                             var basePrice = saleItem.Price.GetValueOrDefault();
                             var kkmItemPrice = basePrice;
                             var distributedDiscount = 0m;
@@ -1387,13 +1388,16 @@ namespace Brarovo.Front.Api.TorvoNia
                                 if (saleRequest.PaidAmountCard >= refSum)
                                 {
                                     saleRequest.PaidAmountCard = saleRequest.PaidAmountCard - refSum;
+                                    preSaleRequest.PaidAmount = 0.00m;
                                 }
                                 else
                                 {
-                                    saleRequest.PaidAmountCard = bankCardPaymentsSum;
+                                    // the refill takes all the cash and the rest from the card
+                                    preSaleRequest.PaidAmount = saleRequest.PaidAmount;
+                                    saleRequest.PaidAmountCard = saleRequest.PaidAmountCard - (refSum - saleRequest.PaidAmount);
+                                    saleRequest.PaidAmount = 0.00m;
                                 }
-                                preSaleRequest.PaidAmount = 0.00m;
-                                preSaleRequest.PaidAmountCard = refSum;
+                                preSaleRequest.PaidAmountCard = refSum - preSaleRequest.PaidAmount;
                             }
                             Log.InfoFormat($"saleRequest::Prepaid = {refSum}");
                             Log.InfoFormat($"seq(saleRequestPrepaid)={preSaleRequest.RequestNumber}");

@@ -430,9 +430,9 @@ namespace Brarovo.Front.Api.TorvoNia
                                 operationService.PrintReceiptCheque(((IEntity)device).Id, checkDoc);
                             }
                         }
-                        catch
+                        catch (Exception ex)
                         {
-                            // ignored
+                            LogException(ex);
                         }
                         finally
                         {

@@ -59,7 +59,7 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
         [Fact]
         public void SaleIsPrintedStoredAndItsReceiptPrinted()
         {
-            using (var run = new PluginRun())
+            using (var run = new PluginRun(register => register.Taxpayer = "Хлеб & Соль"))
             {
                 var order = PluginRun.Order(6000m);
                 var register = new StringWriter();
@@ -78,6 +78,7 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
                 Assert.Equal(fiscal, PluginHelpers.TorvoNiaContext.FindRefundOrder(5000m, order.Id, null, 0m, 0m, null, false).SaleFiscalNumber);
                 Assert.Contains("ФН " + fiscal, receipt);
                 Assert.DoesNotContain("ИНН", receipt);
+                Assert.Contains("Хлеб & Соль", TestHost.Host.PrintedReceipts.Single().Markup.Value);
             }
         }
 

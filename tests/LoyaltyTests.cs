@@ -86,6 +86,33 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
                 Assert.Equal(new[] { 500m, 5500m }, sales.Skip(1).Select(s => (decimal)s["paidAmount"]));
                 Assert.Equal(new[] { 4500m, 4500m }, sales.Where(s => (int)s["mode"] == 2)
                     .Select(s => s["items"].Sum(i => (decimal)i["price"] * (decimal)i["qty"] - (decimal)i["discount"])));
+
+                var mixed = PluginRun.Order(3000m, 2000m);
+                mixed.CustomerIds.Add(client.Id);
+                data.Orders[mixed.Id.ToString()] = new List<CardData.Campaign> { Campaign(3500m, "w-main") };
+                run.Cheque(mixed);
+                var split = run.Requests(4).Skip(3).ToList();
+                Assert.Equal(new[] { 3000m, 0m }, split.Select(s => (decimal)s["paidAmount"]));
+                Assert.Equal(new[] { 500m, 1500m }, split.Select(s => (decimal)s["paidAmountCard"]));
+            }
+        }
+
+        [Fact]
+        public void FailedSignInWithoutAViewManagerLeavesTheSaleWithoutRefill()
+        {
+            using (var run = new PluginRun())
+            {
+                var client = new Client { Id = Guid.NewGuid(), CardNumber = CardNumber };
+                TestHost.Host.Clients[client.Id] = client;
+                var order = PluginRun.Order(6000m);
+                order.CustomerIds.Add(client.Id);
+                data.Orders[order.Id.ToString()] = new List<CardData.Campaign> { Campaign(500m, "w-main") };
+                TestHost.Host.Orders[order.Id] = order;
+                TestHost.Set("BraratroCardPassword", "wrong");
+
+                run.Processor.BeforeDoCheckAction(new Data.Device.Tasks.ChequeTask { OrderId = order.Id }, run.Device, new Devices.CashRegisterChequeExtensions(), null);
+
+                Assert.Equal(6000m, (decimal)run.Requests(4).Single()["paidAmount"]);
             }
         }
 

@@ -45,7 +45,7 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
             TestHost.Set("KkmPassword", "kkm-password");
             TestHost.Set("DefaultOperationTimeout", "3000");
             TestHost.Set("PaymentTypes", TestHost.PaymentTypesXml((TestHost.Cash, "paidAmount"), (TestHost.Card, "paidAmountCard")));
-            TestHost.Set("AfterCheque", "<doc><f0>ФН {$FiscalNumber}</f0><f0 partnerTinRequested=\"1\">ИНН {$PartnerTin}</f0></doc>");
+            TestHost.Set("AfterCheque", "<doc><f0>ФН {$FiscalNumber}</f0><f0>{$Organization}</f0><f0 partnerTinRequested=\"1\">ИНН {$PartnerTin}</f0></doc>");
             TestHost.Host.PrintedReceipts.Clear();
             Plugin = new TorvoNiaPlugin();
             Processor = (TorvoNiaProcessor)Plugin.Create(Device.Id, (CashRegisterSettings)Plugin.DefaultDeviceSettings);
