@@ -27,8 +27,8 @@ namespace Brarovo.Front.Api.TorvoNia
 			}
 
 			// Robust: try different ways to extract raw value.
-			// The double-XML-encoded form requires looking at ValueXml -> InnerXml,
-			// but other setups may store raw text directly within the <value> element.
+			// An Xml setting keeps its markup in ValueXml -> InnerXml,
+			// a String setting its unescaped text in InnerText.
 			try
 			{
 				var setting = section.Settings.Get(name);
@@ -36,7 +36,7 @@ namespace Brarovo.Front.Api.TorvoNia
 				{
 					return null;
 				}
-				var inner = setting.Value.ValueXml.InnerXml ?? string.Empty;
+				var inner = setting.SerializeAs == SettingsSerializeAs.Xml ? setting.Value.ValueXml.InnerXml ?? string.Empty : string.Empty;
 				// If inner is empty, fallback to InnerText of ValueXml
 				if (string.IsNullOrWhiteSpace(inner))
 				{
@@ -221,7 +221,7 @@ namespace Brarovo.Front.Api.TorvoNia
 								var wrapper = $"<root>{raw}</root>";
 								var doc2 = new XmlDocument();
 								doc2.LoadXml(wrapper);
-								return doc2.DocumentElement?.FirstChild;
+								return doc2.DocumentElement;
 							}
 							catch (Exception ex)
 							{
@@ -248,7 +248,7 @@ namespace Brarovo.Front.Api.TorvoNia
 								var wrapper = $"<root>{raw}</root>";
 								var doc2 = new XmlDocument();
 								doc2.LoadXml(wrapper);
-								return doc2.DocumentElement?.FirstChild;
+								return doc2.DocumentElement;
 							}
 							catch (Exception ex)
 							{
@@ -293,7 +293,7 @@ namespace Brarovo.Front.Api.TorvoNia
 								var wrapper = $"<root>{raw}</root>";
 								var doc2 = new XmlDocument();
 								doc2.LoadXml(wrapper);
-								return doc2.DocumentElement?.FirstChild;
+								return doc2.DocumentElement;
 							}
 							catch (Exception ex)
 							{
@@ -320,7 +320,7 @@ namespace Brarovo.Front.Api.TorvoNia
 								var wrapper = $"<root>{raw}</root>";
 								var doc2 = new XmlDocument();
 								doc2.LoadXml(wrapper);
-								return doc2.DocumentElement?.FirstChild;
+								return doc2.DocumentElement;
 							}
 							catch (Exception ex)
 							{
@@ -609,8 +609,8 @@ namespace Brarovo.Front.Api.TorvoNia
 								var adds2 = addsList2 != null ? addsList2.Cast<XmlElement>() : Enumerable.Empty<XmlElement>();
 								foreach (XmlElement e in adds2)
 								{
-									var key = e.GetAttribute("key") ?? e.GetAttribute("id") ?? string.Empty;
-									var val = e.GetAttribute("value") ?? e.GetAttribute("name") ?? string.Empty;
+									var key = e.HasAttribute("key") ? e.GetAttribute("key") : e.GetAttribute("id");
+									var val = e.HasAttribute("value") ? e.GetAttribute("value") : e.GetAttribute("name");
 									if (!string.IsNullOrWhiteSpace(key))
 									{
 										legacySettings.Add(new KeyValuePair<string, string>(key, val));
@@ -863,8 +863,8 @@ namespace Brarovo.Front.Api.TorvoNia
 						{
 							foreach (XmlElement e in addsList.Cast<XmlElement>())
 							{
-								var k = e.GetAttribute("key") ?? e.GetAttribute("id") ?? string.Empty;
-								var vVal = e.GetAttribute("value") ?? e.GetAttribute("name") ?? string.Empty;
+								var k = e.HasAttribute("key") ? e.GetAttribute("key") : e.GetAttribute("id");
+								var vVal = e.HasAttribute("value") ? e.GetAttribute("value") : e.GetAttribute("name");
 								if (string.IsNullOrWhiteSpace(k)) continue;
 								if (userSection?.Settings.Get(k) != null)
 								{
@@ -1071,6 +1071,21 @@ namespace Brarovo.Front.Api.TorvoNia
 				catch
 				{
 					existingDoc = new XmlDocument();
+					// значение, сохранённое экранированным текстом
+					var text = currentSetting.Value.ValueXml.InnerText;
+					if (!string.IsNullOrWhiteSpace(text))
+					{
+						try
+						{
+							existingDoc.LoadXml(text);
+							existingRoot = existingDoc.DocumentElement;
+						}
+						catch (Exception ex)
+						{
+							PluginContext.Log?.Warn("PaymentTypes setting is not valid XML, left unchanged: " + ex.Message);
+							return;
+						}
+					}
 				}
 			}
 
@@ -1099,7 +1114,8 @@ namespace Brarovo.Front.Api.TorvoNia
 			// Индекс по Id -> элемент (ищем Item -> Id совпадения)
 			var indexById = existingRoot.SelectNodes("Item")
 				.Cast<XmlElement>()
-				.ToDictionary(item => (item["Id"]?.InnerText ?? string.Empty).Trim().ToLowerInvariant(), item => item);
+				.GroupBy(item => (item["Id"]?.InnerText ?? string.Empty).Trim().ToLowerInvariant())
+				.ToDictionary(group => group.Key, group => group.First());
 
 			Func<string, string, XmlElement> Make = (n, v) =>
 			{

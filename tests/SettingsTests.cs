@@ -39,8 +39,48 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
             }
         }
     
+        [Fact]
+        public void TextAndTemplateSettingsAreReadWhole()
+        {
+            TestHost.Set("CashierPin", "12&amp;34");
+            TestHost.Set("BeforeCheque", "<f0>{$Organization}</f0><f1>{$Address}</f1>");
+            try
+            {
+                Assert.Equal("12&34", TorvoNiaConfig.Instance.CashierPin);
+                Assert.Equal(2, TorvoNiaConfig.Instance.BeforeCheque.ChildNodes.Count);
+            }
+            finally
+            {
+                TestHost.Reset();
+            }
+        }
+
+        [Theory]
+        [InlineData("&lt;PaymentTypes&gt;&lt;Item&gt;&lt;Id&gt;{0}&lt;/Id&gt;&lt;UseExtPos&gt;false&lt;/UseExtPos&gt;&lt;PaymentType&gt;prePaymentAmount&lt;/PaymentType&gt;&lt;/Item&gt;&lt;/PaymentTypes&gt;")]
+        [InlineData("<PaymentTypes><Item><Id>{0}</Id><UseExtPos>false</UseExtPos><PaymentType>prePaymentAmount</PaymentType></Item><Item><Id>{0}</Id></Item><Item /><Item /></PaymentTypes>")]
+        public void StoredPaymentTypesAreKeptWhenEscapedOrRepeated(string stored)
+        {
+            var configs = TestHost.Host.ConfigsDirectory;
+            TestHost.Host.ConfigsDirectory = TestHost.NewFolder();
+            try
+            {
+                var file = Path.Combine(TestHost.Host.ConfigsDirectory, "Brarovo.Front.Api.TorvoNia.dll.config");
+                var template = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Brarovo.Front.Api.TorvoNia.dll.config"));
+                File.WriteAllText(file, template.Replace("<PaymentTypes />", string.Format(stored, TestHost.Card.Id)));
+
+                Assert.NotNull(new TorvoNiaConfig());
+
+                Assert.Contains("<PaymentType>prePaymentAmount</PaymentType>", File.ReadAllText(file));
+            }
+            finally
+            {
+                TestHost.Host.ConfigsDirectory = configs;
+            }
+        }
+
         [Theory]
         [InlineData("<TorvoNia><Host>127.0.0.9</Host><PaymentTypes><Item><Id>{0}</Id><UseExtPos>false</UseExtPos><PaymentType>partialAmount</PaymentType></Item></PaymentTypes><AfterCheque><doc><f0>{{$FiscalNumber}}</f0></doc></AfterCheque></TorvoNia>", "<doc>")]
+        [InlineData("<configuration><ConnectionSettings><add id=\"Host\" name=\"127.0.0.9\" /></ConnectionSettings></configuration>", "<value>127.0.0.9</value>")]
         [InlineData("<configuration><ConnectionSettings><add key=\"Host\" value=\"127.0.0.9\" /></ConnectionSettings><paymentTypeInfos><add id=\"{0}\" useExtPos=\"false\" paymentType=\"partialAmount\" /></paymentTypeInfos></configuration>", "<PaymentType>partialAmount</PaymentType>")]
         public void OldSettingsFileIsMigratedIntoTheSettingsFile(string old, string migrated)
         {
