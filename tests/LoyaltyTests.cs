@@ -141,12 +141,18 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
                 TestHost.Set("BraratroCardPassword", "wrong");
                 var failure = run.Processor.DirectIo(command, new User()).Message;
                 TestHost.Set("BraratroCardPassword", "secret");
+                TestHost.Set("BraratroCardHost", service.Url.Replace("127.0.0.1", "localhost"));
+                var htmlAnswer = run.Processor.DirectIo(command, new User()).Message;
+                TestHost.Set("BraratroCardHost", service.Url);
                 service.Dispose();
                 var noService = run.Processor.DirectIo(command, new User()).Message;
 
                 Assert.Equal("braratroCard: авторизация выполнена", success);
                 Assert.Equal("braratroCard: ошибка авторизации: Неверное имя пользователя или пароль", failure);
-                Assert.StartsWith("braratroCard: ошибка авторизации", noService);
+                Assert.StartsWith("braratroCard: ошибка авторизации: ", htmlAnswer);
+                Assert.StartsWith("braratroCard: ошибка авторизации: ", noService);
+                Assert.False(new braratroCardPackets().getAccessToken(out _, out var networkError));
+                Assert.NotEmpty(networkError);
             }
         }
 
@@ -157,6 +163,12 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
             Assert.Equal(0m, sum);
             Assert.Equal(404, error.httpStatusCode);
             Assert.Contains("999", error.message);
+            var packets = new braratroCardPackets();
+            Assert.False(packets.getPayments("wrong", orderId.ToString(), out _, out var paymentsError));
+            Assert.Equal("Недействительный токен доступа", paymentsError.message);
+            Assert.True(packets.getAccessToken(out var token, out _));
+            Assert.False(packets.getRefillSum(Newtonsoft.Json.JsonConvert.DeserializeObject<string>(token), orderId.ToString(), new List<braratroCardPackets.RefillPayment>(), out _, out var refillError));
+            Assert.Equal(404, refillError.httpStatusCode);
         }
     }
 }

@@ -26,7 +26,8 @@ namespace Brarovo.Front.Api.TorvoNia.braratroCard
         /// <summary>
         /// When the service answers with success, returns true and hands back the raw reply body as
         /// the token. When it answers with an error status whose body parses as an error object,
-        /// the token is empty, errorMessage carries the service message and the result is false.
+        /// the token is empty, errorMessage carries the service message and the result is false;
+        /// any other failure gives the same with the exception's message.
         /// </summary>
         public bool getAccessToken(out string token, out string errorMessage)
         {
@@ -76,8 +77,9 @@ namespace Brarovo.Front.Api.TorvoNia.braratroCard
                         PluginContext.Log.Error("Error response body: " + apiResponse);
                         
                         // The null-conditional reads in the next log line keep it from throwing
-                        // when deserialization yields null instead of an error object.
-                        var error = Newtonsoft.Json.JsonConvert.DeserializeObject<ApiErrorResponse>(apiResponse);
+                        // when the body is no error object.
+                        ApiErrorResponse error = null;
+                        try { error = Newtonsoft.Json.JsonConvert.DeserializeObject<ApiErrorResponse>(apiResponse); } catch (JsonException) { }
                         PluginContext.Log.Error(string.Format("Error message: {0}, Status: {1}", error?.message, error?.httpStatusCode));
                         
                         if (error != null)
@@ -92,6 +94,9 @@ namespace Brarovo.Front.Api.TorvoNia.braratroCard
                 {
                     PluginContext.Log.Error("WebException: " + e.Message);
                 }
+                token = "";
+                errorMessage = e.Message;
+                return false;
             }
 
             // On success the whole response body, not a field inside it, becomes the token.
@@ -241,6 +246,7 @@ namespace Brarovo.Front.Api.TorvoNia.braratroCard
             }
 
             string responseContent;
+            var errorStatus = false;
             try
             {
                 using (var response = (HttpWebResponse)apiRequest.GetResponse())
@@ -263,6 +269,7 @@ namespace Brarovo.Front.Api.TorvoNia.braratroCard
                     {
                         responseContent = reader.ReadToEnd();
                         PluginContext.Log.Error("getRefillSum error: " + responseContent);
+                        errorStatus = true;
                     }
                 }
                 else
@@ -275,9 +282,9 @@ namespace Brarovo.Front.Api.TorvoNia.braratroCard
             try
             {
                 refillSum = JsonConvert.DeserializeObject<GetRefillSumResponse>(responseContent);
-                // Success needs only a non-null result. Text that is not JSON, such as a network
-                // error message, throws and moves on to the error parse.
-                if (refillSum != null)
+                // Success needs a non-null result of a success status. Text that is not JSON, such
+                // as a network error message, throws and moves on to the error parse.
+                if (refillSum != null && !errorStatus)
                 {
                     error = null;
                     return true;
@@ -336,6 +343,7 @@ namespace Brarovo.Front.Api.TorvoNia.braratroCard
             }
 
             string responseContent;
+            var errorStatus = false;
             try
             {
                 using (var response = (HttpWebResponse)apiRequest.GetResponse())
@@ -356,6 +364,7 @@ namespace Brarovo.Front.Api.TorvoNia.braratroCard
                     {
                         responseContent = reader.ReadToEnd();
                         PluginContext.Log.Error("getPayments error: " + responseContent);
+                        errorStatus = true;
                     }
                 }
                 else
@@ -368,7 +377,7 @@ namespace Brarovo.Front.Api.TorvoNia.braratroCard
             try
             {
                 paymentsResponse = JsonConvert.DeserializeObject<GetPaymentsResponse>(responseContent);
-                if (paymentsResponse != null)
+                if (paymentsResponse != null && !errorStatus)
                 {
                     error = null;
                     return true;
