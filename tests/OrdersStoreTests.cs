@@ -1,4 +1,6 @@
 using System;
+using System.Data;
+using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using Brarovo.Front.Api.TorvoNia.OrdersStorage;
@@ -28,6 +30,22 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
 
             store.ExecuteCommand("ALTER TABLE Orders ADD COLUMN NewColumn Money NOT NULL DEFAULT 0");
             Assert.Equal(1, store.ExecuteQuery<int>(sql, "newcolumn").First());
+        }
+
+        [Fact]
+        public void PoolCreatesKeepsAndClosesConnections()
+        {
+            var file = Path.Combine(folder, "pool.sqlite");
+            using (var pool = new DbConnectionPool<SQLiteConnection>("pool", () => SQLiteOrdersDatabase.Open(file)))
+            {
+                var connection = pool.GetConnection();
+                pool.ReturnConnection(connection);
+
+                Assert.Same(connection, pool.GetConnection());
+                pool.ReturnConnection(connection);
+                pool.CloseConnections();
+                Assert.Equal(ConnectionState.Closed, connection.State);
+            }
         }
     }
 }

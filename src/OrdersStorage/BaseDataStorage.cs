@@ -92,7 +92,7 @@ namespace Brarovo.Front.Api.TorvoNia.OrdersStorage
 
         /// <summary>
         /// If the file is in an older engine format, upgrades it in place once and reopens; a
-        /// failed upgrade is logged and rethrown.
+        /// failed upgrade is logged and rethrown. On any failure the connection is disposed.
         /// </summary>
         private static SqlCeConnection CreateConnection(string connectionString)
         {
@@ -100,27 +100,35 @@ namespace Brarovo.Front.Api.TorvoNia.OrdersStorage
 
             try
             {
-                connection.Open();
-            }
-            catch (SqlCeInvalidDatabaseFormatException)
-            {
-                Log.Info("Database format is outdated, upgrading to new format...");
-
                 try
                 {
-                    using (var engine = new SqlCeEngine(connectionString))
-                    {
-                        engine.Upgrade();
-                        Log.Info("Database was successfully upgraded.");
-                    }
+                    connection.Open();
                 }
-                catch (SqlCeException ex)
+                catch (SqlCeInvalidDatabaseFormatException)
                 {
-                    Log.Error("Database upgrade failed: “" + connectionString + "”", ex);
-                    throw;
-                }
+                    Log.Info("Database format is outdated, upgrading to new format...");
 
-                connection.Open();
+                    try
+                    {
+                        using (var engine = new SqlCeEngine(connectionString))
+                        {
+                            engine.Upgrade();
+                            Log.Info("Database was successfully upgraded.");
+                        }
+                    }
+                    catch (SqlCeException ex)
+                    {
+                        Log.Error("Database upgrade failed: “" + connectionString + "”", ex);
+                        throw;
+                    }
+
+                    connection.Open();
+                }
+            }
+            catch
+            {
+                connection.Dispose();
+                throw;
             }
 
             return connection;

@@ -11,6 +11,7 @@ namespace Brarovo.Front.Api.TorvoNia.OrdersStorage
     public sealed class DbConnectionPool<TConnection> : IDisposable where TConnection : DbConnection
     {
         private readonly Stack<TConnection> underlyingConnections = new Stack<TConnection>();
+        private readonly Func<TConnection> factory;
 
         /// <summary>
         /// Both arguments are required; null throws ArgumentNullException.
@@ -25,6 +26,30 @@ namespace Brarovo.Front.Api.TorvoNia.OrdersStorage
             if (factory == null)
             {
                 throw new ArgumentNullException(nameof(factory));
+            }
+
+            PoolName = poolName;
+            this.factory = factory;
+        }
+
+        public string PoolName { get; }
+
+        /// <summary>
+        /// A pooled connection, or a new one from the factory when the pool is empty.
+        /// </summary>
+        public TConnection GetConnection()
+        {
+            lock (underlyingConnections)
+            {
+                return underlyingConnections.Count > 0 ? underlyingConnections.Pop() : factory();
+            }
+        }
+
+        public void ReturnConnection(TConnection connection)
+        {
+            lock (underlyingConnections)
+            {
+                underlyingConnections.Push(connection);
             }
         }
 

@@ -364,7 +364,7 @@ namespace Brarovo.Front.Api.TorvoNia.OrdersStorage
 			}
 		}
 		
-		[global::System.Data.Linq.Mapping.ColumnAttribute(Storage="_NonFiscalDiscountSum", DbType="NVarChar(4000)")]
+		[global::System.Data.Linq.Mapping.ColumnAttribute(Storage="_NonFiscalDiscountSum", DbType="Decimal(29,4)")]
 		public decimal NonFiscalDiscountSum
 		{
 			get
