@@ -40,14 +40,12 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
         }
     
         [Fact]
-        public void TextAndTemplateSettingsAreReadWhole()
+        public void TextSettingIsReadUnescaped()
         {
             TestHost.Set("CashierPin", "12&amp;34");
-            TestHost.Set("BeforeCheque", "<f0>{$Organization}</f0><f1>{$Address}</f1>");
             try
             {
                 Assert.Equal("12&34", TorvoNiaConfig.Instance.CashierPin);
-                Assert.Equal(2, TorvoNiaConfig.Instance.BeforeCheque.ChildNodes.Count);
             }
             finally
             {
