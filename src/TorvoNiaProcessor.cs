@@ -28,6 +28,9 @@ using Tasklist = System.Collections.Generic.List<System.Threading.Tasks.Task>;
 
 namespace Brarovo.Front.Api.TorvoNia
 {
+    /// <summary>
+    /// API процессор ККМ TorvoNia
+    /// </summary>
     public sealed partial class TorvoNiaProcessor : IChequeTaskProcessor, ICashRegister, IDevice, IDisposable
     {
         public string refundDocumentNumberForRefund;
