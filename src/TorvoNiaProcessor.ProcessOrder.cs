@@ -27,7 +27,7 @@ namespace Brarovo.Front.Api.TorvoNia
     {
         private Orders ProcessOrder(Guid orderId, bool isRefund, bool isPrepay, decimal prepayCashSum, decimal prepayCardSum, decimal prepayPartialAmountSum, ChequeTask chequeTask, IViewManager viewManager)
         {
-            const int VatMark = 4;
+            const int AmountDiscountType = 4;
 
             Log.InfoFormat("ProcessOrder orderId={0}, isRefund={1}", orderId, isRefund);
 
@@ -81,7 +81,7 @@ namespace Brarovo.Front.Api.TorvoNia
                 .Where(compoundItem => compoundItem.Sum > 0.0m && compoundItem.Amount > 0)
                 .ToArray();
 
-            var chequeSales2 = chequeTask.Sales
+            var taskSales = chequeTask.Sales
                 .Where(s => !String.IsNullOrWhiteSpace(s.Name))
                 .Select(s => { int v; try { v = Convert.ToInt32(s.Section); } catch { v = 0; } return new ChequeSaleEx(s.ProductId, s.Name, s.Code, s.Price, s.Amount, s.GuestName??string.Empty, v, s.Vat, s.DiscountSum, s.IncreaseSum, s.Sum, s.TaxId??string.Empty, string.Empty){ UnitName = null, FastCode = null }; })
                 .Where(saleItem => saleItem.Sum > 0.0m && saleItem.Amount > 0.0m)
@@ -89,8 +89,8 @@ namespace Brarovo.Front.Api.TorvoNia
 
             if (TorvoNiaConfig.Instance.IsLogEnabled(TorvoNiaConfig.TorvoNiaLogLevel.Debug))
             {
-                PluginHelpers.Debug(Log, "chequeSales2::");
-                PluginHelpers.Debug(PluginContext.Log, chequeSales2);
+                PluginHelpers.Debug(Log, "taskSales::");
+                PluginHelpers.Debug(PluginContext.Log, taskSales);
             }
 
             var serviceProductIds = new HashSet<Guid>(order.Items
@@ -98,7 +98,7 @@ namespace Brarovo.Front.Api.TorvoNia
                 .OfType<IOrderServiceItem>()
                 .Select(serviceItem => serviceItem.Service.Id));
 
-            var groupedServiceSales = chequeSales2
+            var groupedServiceSales = taskSales
                 .Where(s => s.IsServiceItem || serviceProductIds.Contains(s.OrderItemId))
                 .GroupBy(s => s.ProductId)
                 .ToDictionary(g => g.Key, g => new
@@ -147,7 +147,7 @@ namespace Brarovo.Front.Api.TorvoNia
             chequeSales = chequeSales.Concat(chequeCompoundItems).Concat(chequeSaleServices).ToArray();
 
             var chequePayments = order.Payments.Where(payment => payment.Status != PaymentStatus.Deleted).ToArray();
-            var chequePaymentsSum = isPrepay ? new IPaymentItem[]{} :
+            var cashPayments = isPrepay ? new IPaymentItem[]{} :
                 chequePayments
                     .Where(
                         payment =>
@@ -155,10 +155,10 @@ namespace Brarovo.Front.Api.TorvoNia
                             pti => pti.Id == payment.Type.Id && pti.PaymentType == "paidAmount") && !payment.IsPrepay && !IsBonus(payment) && payment.Type.PrintCheque)
                     .ToArray();
             if (!isPrepay)
-                foreach (var paymentItem in chequePaymentsSum)
+                foreach (var paymentItem in cashPayments)
                     Log.InfoFormat($"cashPaymentsSum included: name='{paymentItem.Type.Name}', kind={paymentItem.Type.Kind}, sum={paymentItem.Sum}, IsPrepay={paymentItem.IsPrepay}, PrintCheque={paymentItem.Type.PrintCheque}");
             var cashPaymentsSum = !isPrepay
-                ? chequePaymentsSum
+                ? cashPayments
                     .Sum(payment => payment.Sum)
                 : prepayCashSum;
 
@@ -178,7 +178,7 @@ namespace Brarovo.Front.Api.TorvoNia
                         payment.Type.Kind == PaymentTypeKind.External && !payment.IsPrepay && TorvoNiaConfig.Instance.PaymentTypes.Any(pti => pti.Id == payment.Type.Id && pti.PaymentType != "prePaymentAmount") && !IsBonus(payment))
                     .Sum(payment => payment.Sum);
 
-            var chequePaymentSums = isPrepay ? new IPaymentItem[]{} :
+            var bankCardPayments = isPrepay ? new IPaymentItem[]{} :
                 chequePayments
                     .Where(
                         payment =>
@@ -186,10 +186,10 @@ namespace Brarovo.Front.Api.TorvoNia
                             pti => pti.Id == payment.Type.Id && pti.PaymentType == "paidAmountCard") && !payment.IsPrepay && !IsBonus(payment) && payment.Type.PrintCheque)
                 .ToArray();
             if (!isPrepay)
-                foreach (var paymentItem in chequePaymentSums)
+                foreach (var paymentItem in bankCardPayments)
                     Log.InfoFormat($"bankCardPaymentsSum included: name='{paymentItem.Type.Name}', kind={paymentItem.Type.Kind}, sum={paymentItem.Sum}, IsPrepay={paymentItem.IsPrepay}, PrintCheque={paymentItem.Type.PrintCheque}");
             var bankCardPaymentsSum = !isPrepay
-                ? chequePaymentSums
+                ? bankCardPayments
                     .Sum(payment => payment.Sum)
                 : prepayCardSum;
 
@@ -218,7 +218,7 @@ namespace Brarovo.Front.Api.TorvoNia
                 Log.InfoFormat($"UseExtPos From config = {useExtPos}");
             }
             Log.InfoFormat($"UseExtPos Current = {useExtPos}");
-            var chequePaymentPartialAmount = isPrepay ? new IPaymentItem[]{} :
+            var partialAmountPayments = isPrepay ? new IPaymentItem[]{} :
                 chequePayments
                     .Where(
                         payment =>
@@ -226,10 +226,10 @@ namespace Brarovo.Front.Api.TorvoNia
                             pti => pti.Id == payment.Type.Id && pti.PaymentType == "partialAmount") && !payment.IsPrepay && !IsBonus(payment) && payment.Type.PrintCheque)
                 .ToArray();
             if (!isPrepay)
-                foreach (var paymentItem in chequePaymentPartialAmount)
+                foreach (var paymentItem in partialAmountPayments)
                     Log.InfoFormat($"partialAmountsSums included: name='{paymentItem.Type.Name}', kind={paymentItem.Type.Kind}, sum={paymentItem.Sum}, IsPrepay={paymentItem.IsPrepay}, PrintCheque={paymentItem.Type.PrintCheque}");
             var partialAmountsSum = !isPrepay
-                ? chequePaymentPartialAmount
+                ? partialAmountPayments
                     .Sum(payment => payment.Sum)
                 : prepayPartialAmountSum;
 
@@ -238,7 +238,7 @@ namespace Brarovo.Front.Api.TorvoNia
                      .Where(payment => !payment.IsPrepay && !IsBonus(payment) && TorvoNiaConfig.Instance.PaymentTypes.Any(pti => pti.Id == payment.Type.Id && pti.PaymentType != "prePaymentAmount"))
                      .Sum(payment => payment.Sum);
 
-            var prePaymentCashSum = isPrepay ? new IPaymentItem[]{} :
+            var prePaymentCashPayments = isPrepay ? new IPaymentItem[]{} :
                 chequePayments
                     .Where(
                         payment =>
@@ -246,14 +246,14 @@ namespace Brarovo.Front.Api.TorvoNia
                             pti => pti.Id == payment.Type.Id && pti.PaymentType == "paidAmount") && payment.IsPrepay && !IsBonus(payment) && payment.Type.PrintCheque)
                 .ToArray();
             if (!isPrepay)
-                foreach (var paymentItem in prePaymentCashSum)
+                foreach (var paymentItem in prePaymentCashPayments)
                     Log.InfoFormat($"prePaymentCashSum included: name='{paymentItem.Type.Name}', kind={paymentItem.Type.Kind}, sum={paymentItem.Sum}, IsPrepay={paymentItem.IsPrepay}, PrintCheque={paymentItem.Type.PrintCheque}");
-            var prePaymentCashSumT = !isPrepay
-                ? prePaymentCashSum
+            var prePaymentCashSum = !isPrepay
+                ? prePaymentCashPayments
                     .Sum(payment => payment.Sum)
                 : 0;
 
-            var prePaymentBankSum = isPrepay ? new IPaymentItem[]{} :
+            var prePaymentBankPayments = isPrepay ? new IPaymentItem[]{} :
                 chequePayments
                     .Where(
                         payment =>
@@ -261,10 +261,10 @@ namespace Brarovo.Front.Api.TorvoNia
                             pti => pti.Id == payment.Type.Id && pti.PaymentType == "paidAmountCard") && payment.IsPrepay && !IsBonus(payment) && payment.Type.PrintCheque)
                 .ToArray();
             if (!isPrepay)
-                foreach (var paymentItem in prePaymentBankSum)
+                foreach (var paymentItem in prePaymentBankPayments)
                     Log.InfoFormat($"prePaymentBankSum included: name='{paymentItem.Type.Name}', kind={paymentItem.Type.Kind}, sum={paymentItem.Sum}, IsPrepay={paymentItem.IsPrepay}, PrintCheque={paymentItem.Type.PrintCheque}");
-            var prePaymentBankSumT = !isPrepay
-                ? prePaymentBankSum.Sum(payment => payment.Sum)
+            var prePaymentBankSum = !isPrepay
+                ? prePaymentBankPayments.Sum(payment => payment.Sum)
                 : 0;
 
             var allPrePaymentsSum = isPrepay ? 0 :
@@ -291,7 +291,7 @@ namespace Brarovo.Front.Api.TorvoNia
                         (payment.IsPrepay && payment.AdditionalData is CreditPaymentItemAdditionalData) || !payment.Type.PrintCheque)
                 .Sum(payment => payment.Sum);
 
-            var prePaymentSums = prePaymentCashSumT + prePaymentBankSumT + prePaymentBonusSum;
+            var prePaymentSums = prePaymentCashSum + prePaymentBankSum + prePaymentBonusSum;
 
             if (prePaymentSums != allPrePaymentsSum && prePaymentNonFiscalSum != 0)
             {
@@ -336,18 +336,18 @@ namespace Brarovo.Front.Api.TorvoNia
             {
                 if (TorvoNiaConfig.Instance.IsBraratroCardConfigured())
                 {
-                    var icp = new braratroCardPackets();
+                    var cardPackets = new braratroCardPackets();
                     string accessToken;
                     string error;
 
-                    if (icp.getAccessToken(out accessToken, out error))
+                    if (cardPackets.getAccessToken(out accessToken, out error))
                     {
                         accessToken = JsonConvert.DeserializeObject<string>(accessToken);
 
                         decimal resultSum;
                         braratroCardPackets.ApiErrorResponse errorResponse;
 
-                        if (icp.CalculateRefillSumForNonServiceWallets(accessToken, 2, customer.CardNumber, order.Id.ToString(), out resultSum, out errorResponse))
+                        if (cardPackets.CalculateRefillSumForNonServiceWallets(accessToken, 2, customer.CardNumber, order.Id.ToString(), out resultSum, out errorResponse))
                         {
                             refSum = resultSum;
                             Log.InfoFormat($"braratroCard refSum (non-service wallets) = {refSum}");
@@ -386,20 +386,20 @@ namespace Brarovo.Front.Api.TorvoNia
                 fiscalPaymentsSumNew = fiscalPaymentsSumNew - refSum;
             }
 
-            var ds = MoneyUtils.DistributeUniformly(chequeSales.Select(item => item.Sum?? 0m).ToList(), nonFiscalPaymentsSum, currencySettings.FormatInfo.CurrencyDecimalDigits, currencySettings.MinimumDenomination);
+            var distributedSums = MoneyUtils.DistributeUniformly(chequeSales.Select(item => item.Sum?? 0m).ToList(), nonFiscalPaymentsSum, currencySettings.FormatInfo.CurrencyDecimalDigits, currencySettings.MinimumDenomination);
 
             // Build dictionary from OrderItemId to distributed sum
             var distributedSumsByOrderItemId = new Dictionary<Guid, decimal>(chequeSales.Length);
             for (int i = 0; i < chequeSales.Length; i++)
             {
-                var currentSum = ds[i];
+                var currentSum = distributedSums[i];
                 chequeSales[i].DistributedNonFiscalPaymentSum = currentSum;
                 distributedSumsByOrderItemId[chequeSales[i].OrderItemId] = currentSum;
             }
 
             // Проверка на расхождение (сумма dic[*] должно быть равно nonFiscalPaymentsSum)
-            var dicSum = distributedSumsByOrderItemId.Values.Sum();
-            var remainder = nonFiscalPaymentsSum - dicSum;
+            var distributedTotal = distributedSumsByOrderItemId.Values.Sum();
+            var remainder = nonFiscalPaymentsSum - distributedTotal;
 
             // Корректировка остатка - добавляем к последней позиции, но только если остаток значимый
             var denomination = currencySettings.MinimumDenomination;
@@ -431,7 +431,7 @@ namespace Brarovo.Front.Api.TorvoNia
                 Log.Info($"Distributed non-fiscal rounding adjustment applied: adjustment={adjustment}, new last item allocation={proposedTotal}");
             }
 
-            var discountCorrection = 0.0m;
+            var saleItemsTotal = 0.0m;
             var subchargeSum = 0.0m;
 
             if (isRefund && isPrepay)
@@ -462,7 +462,7 @@ namespace Brarovo.Front.Api.TorvoNia
                 $"cashPaymentsSum={cashPaymentsSum}, bankCardPaymentsSum={bankCardPaymentsSum}, totalPaymentsWithChange={totalPaymentsWithChange}, changeSum={changeSum}, " +
                 $"totalPaymentsSum={fiscalPaymentsSum}, fiscalPaymentsSumNew={fiscalPaymentsSumNew}, nonCashPaymentsSum={nonCashPaymentsSum}, " +
                 $"nonFiscalPaymentsSumNew={nonFiscalPaymentsSum}, " +
-                $"prePaymentCashSum={prePaymentCashSumT}, prePaymentBankSum={prePaymentBankSumT}, prePaymentBonusSum={prePaymentBonusSum}, prePaymentNonFiscalSum={prePaymentNonFiscalSum} " +
+                $"prePaymentCashSum={prePaymentCashSum}, prePaymentBankSum={prePaymentBankSum}, prePaymentBonusSum={prePaymentBonusSum}, prePaymentNonFiscalSum={prePaymentNonFiscalSum} " +
                 $"creditPaymentsSum={creditPaymentsSum}, externalPaymentsSum={externalPaymentsSum}");
 
             var manualMode = false;
@@ -544,7 +544,7 @@ namespace Brarovo.Front.Api.TorvoNia
             {
                 do
                 {
-                    var ExtInputDialogSettings = new ExtendedInputDialogSettings()
+                    var inputDialogSettings = new ExtendedInputDialogSettings()
                     {
                         EnableBarcode = false,
                         EnableCardSlider = false,
@@ -552,7 +552,7 @@ namespace Brarovo.Front.Api.TorvoNia
                         TabTitleNumericString = TorvoNiaLocalResources.TinEnterName,
                         EnablePhone = false
                     };
-                    var result = viewManager.ShowExtendedInputDialog(TorvoNiaLocalResources.TinEnterTitle, TorvoNiaLocalResources.TinHint, ExtInputDialogSettings) as StringInputDialogResult;
+                    var result = viewManager.ShowExtendedInputDialog(TorvoNiaLocalResources.TinEnterTitle, TorvoNiaLocalResources.TinHint, inputDialogSettings) as StringInputDialogResult;
                     if (result == null)
                     {
                         tinInput = true;
@@ -606,7 +606,7 @@ namespace Brarovo.Front.Api.TorvoNia
                 sessionKey = Convert.FromBase64String("AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA");
                 Log.InfoFormat("Dummy session key initialized");
             }
-            var department = 1;
+            var department = DefaultDepartment;
             var extraInfo = string.Empty;
             Guid? orderTypeId = null;
             var orderType = order.OrderType;
@@ -641,7 +641,7 @@ namespace Brarovo.Front.Api.TorvoNia
             {
                 if (disposed)
                 {
-                    throw new ObjectDisposedException("TorvoNiaProcessor");
+                    throw new ObjectDisposedException(nameof(TorvoNiaProcessor));
                 }
 
                 if (needFiscalCheque && !TorvoNiaConfig.Instance.UseDummy)
@@ -649,15 +649,15 @@ namespace Brarovo.Front.Api.TorvoNia
                     LoginIfNeeded();
                 }
 
-                Orders order2;
+                Orders storedOrder;
                 if (isRefund && needFiscalCheque)
                 {
                     isRefundCheque = true;
-                    order2 = PluginHelpers.TorvoNiaContext.FindDuplicateRefundOrder(orderTotalSum, orderId, orderTypeId, isPrepay);
-                    if (order2 != null)
+                    storedOrder = PluginHelpers.TorvoNiaContext.FindDuplicateRefundOrder(orderTotalSum, orderId, orderTypeId, isPrepay);
+                    if (storedOrder != null)
                     {
-                        Log.WarnFormat("Skipped duplicate sale operation for id={0}", order2.Id);
-                        return FillChequeAmountsForPrint(order2, cashPaymentsSum, bankCardPaymentsSum, partialAmountsSum, prePaymentSums, refSum);
+                        Log.WarnFormat("Skipped duplicate sale operation for id={0}", storedOrder.Id);
+                        return FillChequeAmountsForPrint(storedOrder, cashPaymentsSum, bankCardPaymentsSum, partialAmountsSum, prePaymentSums, refSum);
                     }
 
                     Guid? refundPrepaymentId = null;
@@ -665,30 +665,30 @@ namespace Brarovo.Front.Api.TorvoNia
                     {
                         refundPrepaymentId = chequeTask.PrepaymentIds[0];
                     }
-                    order2 = PluginHelpers.TorvoNiaContext.FindRefundOrder(orderTotalSum, orderId, orderTypeId, cashPaymentsSum, bankCardPaymentsSum, refundPrepaymentId, isPrepay);
-                    if (order2 == null && !isPrepay)
+                    storedOrder = PluginHelpers.TorvoNiaContext.FindRefundOrder(orderTotalSum, orderId, orderTypeId, cashPaymentsSum, bankCardPaymentsSum, refundPrepaymentId, isPrepay);
+                    if (storedOrder == null && !isPrepay)
                     {
                         Log.ErrorFormat("Failed to process refund operation, because order with id={0} not found", orderId);
                         throw new DeviceException(TorvoNiaLocalResources.OrderNotFoundError);
                     }
 
-                    Log.InfoFormat($"Processing refund for id={order2.Id}, Fiscal Cheque Number={order2.SaleFiscalNumber}, Fiscal Cheque Number={order.FiscalChequeNumbers}");
-                    Trace.Assert(order2.SaleDocumentNumber.HasValue);
+                    Log.InfoFormat($"Processing refund for id={storedOrder.Id}, Fiscal Cheque Number={storedOrder.SaleFiscalNumber}, Fiscal Cheque Number={order.FiscalChequeNumbers}");
+                    Trace.Assert(storedOrder.SaleDocumentNumber.HasValue);
                     var receiptInfoRequest = new ReceiptInfoRequest
                     {
                         RequestNumber = GenerateRequestNumber(),
-                        SaleDocumentNumber = order2.SaleDocumentNumber.Value.ToString(CultureInfo.InvariantCulture),
-                        RegistrationNumber = order2.RegistrationNumber
+                        SaleDocumentNumber = storedOrder.SaleDocumentNumber.Value.ToString(CultureInfo.InvariantCulture),
+                        RegistrationNumber = storedOrder.RegistrationNumber
                     };
-                    refundDocumentNumberForRefund = order2.SaleFiscalNumber;
+                    refundDocumentNumberForRefund = storedOrder.SaleFiscalNumber;
                     var receiptInfo = GetReceiptInfo(receiptInfoRequest);
                     Trace.Assert(receiptInfo != null);
 
                     var refundRequest = new RefundRequest
                     {
                         RequestNumber = GenerateRequestNumber(),
-                        RegistrationNumber = order2.RegistrationNumber,
-                        SaleDocumentNumber = order2.SaleDocumentNumber.Value
+                        RegistrationNumber = storedOrder.RegistrationNumber,
+                        SaleDocumentNumber = storedOrder.SaleDocumentNumber.Value
                     };
                     if (receiptInfo.EMarks != null)
                     {
@@ -723,28 +723,28 @@ namespace Brarovo.Front.Api.TorvoNia
                     }
 
                     var refundResponse = Refund(refundRequest);
-                    PluginHelpers.TorvoNiaContext.UpdateRefundDocumentNumber(order2, refundResponse.DocumentNumber);
-                    order2.OrgName = refundResponse.OrgName;
-                    order2.Address = refundResponse.Address;
-                    order2.Inn = refundResponse.Inn;
-                    order2.RegistrationNumber = refundResponse.RegistrationNumber;
-                    order2.RefundDocumentNumber = refundResponse.DocumentNumber;
-                    order2.DateTime = refundResponse.DateTime;
-                    order2.TotalSum = refundResponse.TotalSum;
-                    order2.VatSum = taxType == 1
+                    PluginHelpers.TorvoNiaContext.UpdateRefundDocumentNumber(storedOrder, refundResponse.DocumentNumber);
+                    storedOrder.OrgName = refundResponse.OrgName;
+                    storedOrder.Address = refundResponse.Address;
+                    storedOrder.Inn = refundResponse.Inn;
+                    storedOrder.RegistrationNumber = refundResponse.RegistrationNumber;
+                    storedOrder.RefundDocumentNumber = refundResponse.DocumentNumber;
+                    storedOrder.DateTime = refundResponse.DateTime;
+                    storedOrder.TotalSum = refundResponse.TotalSum;
+                    storedOrder.VatSum = taxType == 1
                         ? MoneyUtils.MoneyRound(chequeSales.Sum(item => item.Sum ?? 0m) * TorvoNiaConfig.Instance.VatRate / 100, 2)
                         : 0;
-                    order2.PartnerTinRequested = tinInput;
-                    order2.PartnerTin = tinStr;
-                    return FillChequeAmounts(order2, cashPaymentsSum, bankCardPaymentsSum, partialAmountsSum, prePaymentSums);
+                    storedOrder.PartnerTinRequested = tinInput;
+                    storedOrder.PartnerTin = tinStr;
+                    return FillChequeAmounts(storedOrder, cashPaymentsSum, bankCardPaymentsSum, partialAmountsSum, prePaymentSums);
                 }
 
                 isRefundCheque = false;
-                order2 = PluginHelpers.TorvoNiaContext.FindDuplicateSaleOrder(orderId, orderTotalSum, isPrepay);
-                if (order2 != null)
+                storedOrder = PluginHelpers.TorvoNiaContext.FindDuplicateSaleOrder(orderId, orderTotalSum, isPrepay);
+                if (storedOrder != null)
                 {
-                    Log.WarnFormat("Skipped duplicate sale operation for id={0}", order2.Id);
-                    return FillChequeAmountsForPrint(order2, cashPaymentsSum, bankCardPaymentsSum, partialAmountsSum, prePaymentSums, refSum);
+                    Log.WarnFormat("Skipped duplicate sale operation for id={0}", storedOrder.Id);
+                    return FillChequeAmountsForPrint(storedOrder, cashPaymentsSum, bankCardPaymentsSum, partialAmountsSum, prePaymentSums, refSum);
                 }
 
                 var saleRequest = !TorvoNiaConfig.Instance.C16CardIdTransfer ? new TorvoNiaSaleRequest() : new SaleRequestWithCardTransfer() {GuestID = externalDataValue};
@@ -1092,13 +1092,13 @@ namespace Brarovo.Front.Api.TorvoNia
                     var aggregateSum = saleItemsData.Sum(x => x.FiscalSum);
                     var aggregateDiscount = saleItemsData.Sum(x => x.OrderItemDiscountSum);
 
-                    discountCorrection = aggregateSum;
+                    saleItemsTotal = aggregateSum;
                     commonDiscount = aggregateDiscount;
                     saleRequest.SaleItems = new[]
                     {
                         new TorvoNiaSaleItem
                         {
-                            Price = discountCorrection + commonDiscount,
+                            Price = saleItemsTotal + commonDiscount,
                             Quantity = 1,
                             Department = department,
                             Name = TorvoNiaConfig.Instance.AggregateSaleName,
@@ -1106,13 +1106,13 @@ namespace Brarovo.Front.Api.TorvoNia
                             Code = TorvoNiaConfig.Instance.AggregateSaleCode,
                             Unit = TorvoNiaConfig.Instance.AggregateSaleUnit,
                             Discount = commonDiscount,
-                            DiscountType = commonDiscount != 0 ? (decimal)VatMark : (decimal?)null
+                            DiscountType = commonDiscount != 0 ? AmountDiscountType : (decimal?)null
                         }
                     };
                 }
                 else
                 {
-                    discountCorrection = 0m;
+                    saleItemsTotal = 0m;
                     var torvoNiaSaleItems = new List<TorvoNiaSaleItem>();
 
                     // Calculate sum for each item
@@ -1139,8 +1139,8 @@ namespace Brarovo.Front.Api.TorvoNia
                             Math.Abs(itemGrossSum - discountForItem - itemSum) > 0.01m)
                         {
                             var correctedPrice = MoneyUtils.MoneyRound(itemSumForTotal / amount, 2);
-                            var maxPrice = itemData.BasePrice * 1.25m;
-                            var minPrice = itemData.BasePrice * 0.75m;
+                            var maxPrice = itemData.BasePrice * (1 + MaxReasonablePriceAdjustmentRatio);
+                            var minPrice = itemData.BasePrice * (1 - MaxReasonablePriceAdjustmentRatio);
                             if (correctedPrice >= minPrice && correctedPrice <= maxPrice)
                             {
                                 Log.InfoFormat("Phase 3a - Rounding reconciliation for '{0}': basePrice={1}, correctedPrice={2}, qty={3}, expectedItemTotal={4}, subcharge={5}, discount={6}",
@@ -1173,7 +1173,7 @@ namespace Brarovo.Front.Api.TorvoNia
                             discountForItem = itemGrossSum - 0.01m;
                         }
 
-                        discountCorrection += finalTotal;
+                        saleItemsTotal += finalTotal;
                         commonDiscount += discountForItem;
 
                         var torvoNiaSaleItem = new TorvoNiaSaleItem
@@ -1182,7 +1182,7 @@ namespace Brarovo.Front.Api.TorvoNia
                             Quantity = itemData.ItemAmount,
                             Price = price,
                             Discount = discountForItem > 0 ? discountForItem : (decimal?)null,
-                            DiscountType = discountForItem > 0 ? 4 : (int?)null,
+                            DiscountType = discountForItem > 0 ? AmountDiscountType : (int?)null,
                             Code = itemData.ProductCode,
                             Name = itemData.IsSubchargeDish
                                 ? TorvoNiaConfig.Instance.SubchargeAsDishName
@@ -1198,13 +1198,13 @@ namespace Brarovo.Front.Api.TorvoNia
 
                     var targetTotal = fiscalPaymentsSumNew + (prePaymentSums != 0 ? prePaymentSums : 0);
 
-                    var kkmTotalItemsSum = discountCorrection;
+                    var kkmTotalItemsSum = saleItemsTotal;
 
                     // Phase 4: Normalize for nonFiscalPaymentsSumNew
-                    var maxApplicableAmount = Math.Max(0m, discountCorrection - torvoNiaSaleItems.Count * 0.01m);
+                    var maxApplicableAmount = Math.Max(0m, saleItemsTotal - torvoNiaSaleItems.Count * 0.01m);
                     if (nonFiscalPaymentsSum > maxApplicableAmount)
                     {
-                        targetTotal = Math.Max(targetTotal, (decimal)torvoNiaSaleItems.Count * 0.01m);
+                        targetTotal = Math.Max(targetTotal, torvoNiaSaleItems.Count * 0.01m);
                         Log.WarnFormat("Phase 4: NonFiscal amount ({0}) exceeds max applicable ({1}). Capping targetTotal to {2}",
                             nonFiscalPaymentsSum, maxApplicableAmount, targetTotal);
                     }
@@ -1215,7 +1215,7 @@ namespace Brarovo.Front.Api.TorvoNia
                         var diff = kkmTotalItemsSum - targetTotal;
                         Log.InfoFormat("Phase 4 Reconcile: currentTotal={0}, targetTotal={1}, diff={2}, nonFiscalPaymentsSumNew={3}", kkmTotalItemsSum, targetTotal, diff, nonFiscalPaymentsSum);
 
-                        var currentGrossSum = torvoNiaSaleItems.Sum(item => MoneyUtils.MoneyRound((decimal)item.Price * item.Quantity, 2));
+                        var currentGrossSum = torvoNiaSaleItems.Sum(item => MoneyUtils.MoneyRound(item.Price * item.Quantity, 2));
                         var safeDiff = Math.Min(diff, nonFiscalPaymentsSum);
 
                         if (currentGrossSum > 0 && safeDiff > 0)
@@ -1226,7 +1226,7 @@ namespace Brarovo.Front.Api.TorvoNia
                             for (int i = 0; i < torvoNiaSaleItems.Count; i++)
                             {
                                 var item = torvoNiaSaleItems[i];
-                                var itemGrossSum = MoneyUtils.MoneyRound((decimal)item.Price * item.Quantity, 2);
+                                var itemGrossSum = MoneyUtils.MoneyRound(item.Price * item.Quantity, 2);
                                 var currentDiscount = item.Discount ?? 0m;
                                 decimal itemAdjustment = (i == torvoNiaSaleItems.Count - 1)
                                     ? remainingAdjustment
@@ -1245,14 +1245,14 @@ namespace Brarovo.Front.Api.TorvoNia
                                 remainingAdjustment -= itemAdjustment;
                                 item.Discount = requestedDiscount > 0 ? requestedDiscount : (decimal?)null;
                                 if (requestedDiscount > 0)
-                                    item.DiscountType = VatMark;
+                                    item.DiscountType = AmountDiscountType;
                             }
 
-                            // Recalculate discountCorrection after reconcile
-                            discountCorrection = torvoNiaSaleItems.Sum(item =>
-                                MoneyUtils.MoneyRound((decimal)item.Price * item.Quantity, 2) - (item.Discount ?? 0m));
+                            // Recalculate saleItemsTotal after reconcile
+                            saleItemsTotal = torvoNiaSaleItems.Sum(item =>
+                                MoneyUtils.MoneyRound(item.Price * item.Quantity, 2) - (item.Discount ?? 0m));
 
-                            Log.InfoFormat("Phase 4 - Reconciled: kkmTotalItemsSum={0}, targetTotal={1}", discountCorrection, targetTotal);
+                            Log.InfoFormat("Phase 4 - Reconciled: kkmTotalItemsSum={0}, targetTotal={1}", saleItemsTotal, targetTotal);
                         }
                     }
                     else
@@ -1261,7 +1261,7 @@ namespace Brarovo.Front.Api.TorvoNia
                     }
 
                     saleRequest.SaleItems = torvoNiaSaleItems.ToArray();
-                    Log.InfoFormat("Phase 3 Summary AFTER reconcile: kkmTotalItemsSum={0}, kkmTotalDiscountSum={1}", discountCorrection, commonDiscount);
+                    Log.InfoFormat("Phase 3 Summary AFTER reconcile: kkmTotalItemsSum={0}, kkmTotalDiscountSum={1}", saleItemsTotal, commonDiscount);
                 }
 
                 if (saleRequest.PrePaymentAmount < 0)
@@ -1276,7 +1276,7 @@ namespace Brarovo.Front.Api.TorvoNia
 
                 var paidAmountAfterChange = cashPaymentsSum - changeSum;
                 var paidAmountCard = bankCardPaymentsSum;
-                Log.Info($"kkmTotalItemsSum={discountCorrection}, " +
+                Log.Info($"kkmTotalItemsSum={saleItemsTotal}, " +
                     $"fiscalPaymentsSumNew={fiscalPaymentsSumNew}, prePaymentSums={prePaymentSums}, " +
                     $"nonFiscalPaymentsSumNew = {nonFiscalPaymentsSum}, " +
                     $"paidAmountAfterChange={paidAmountAfterChange}, changeSum={changeSum}, paidAmountCard={paidAmountCard}");
@@ -1420,12 +1420,12 @@ namespace Brarovo.Front.Api.TorvoNia
                     {
                         prepaymentId = chequeTask.PrepaymentIds[0];
                     }
-                    order2 = PluginHelpers.TorvoNiaContext.InsertOrder(orderId, orderTotalSum, orderTypeId, taxType, response.RegistrationNumber, response.SerialNumber,
+                    storedOrder = PluginHelpers.TorvoNiaContext.InsertOrder(orderId, orderTotalSum, orderTypeId, taxType, response.RegistrationNumber, response.SerialNumber,
                         response.DocumentNumber, response.Inn, response.OrgName, response.Address, response.DateTime, response.FiscalNumber,
                         response.FiscalQrCode, response.EmarksCount, response.VerificationNumber,
                         response.ResponseRRN, response.LotteryNumber, response.Prize == 1, fiscalPaymentsSum, changeSum, vatSum, cashPaymentsSum, bankCardPaymentsSum,
                         prepaymentId, isPrepay, order.Number);
-                    Log.InfoFormat($"Order added: id={order2.Id}, sum={order2.Sum}, saleDocumentNumber={order2.SaleDocumentNumber}");
+                    Log.InfoFormat($"Order added: id={storedOrder.Id}, sum={storedOrder.Sum}, saleDocumentNumber={storedOrder.SaleDocumentNumber}");
                 }
                 else
                 {
@@ -1434,10 +1434,10 @@ namespace Brarovo.Front.Api.TorvoNia
 
                 if (needFiscalCheque)
                 {
-                    order2.PartnerTinRequested = tinInput;
-                    order2.PartnerTin = tinStr;
-                    order2.NonFiscalDiscountSum = 0m;
-                    return FillChequeAmountsForPrint(order2, cashPaymentsSum, bankCardPaymentsSum, partialAmountsSum, prePaymentSums, refSum);
+                    storedOrder.PartnerTinRequested = tinInput;
+                    storedOrder.PartnerTin = tinStr;
+                    storedOrder.NonFiscalDiscountSum = 0m;
+                    return FillChequeAmountsForPrint(storedOrder, cashPaymentsSum, bankCardPaymentsSum, partialAmountsSum, prePaymentSums, refSum);
                 }
                 else
                 {

@@ -694,7 +694,6 @@ namespace Brarovo.Front.Api.TorvoNia
         private static ChequeSaleEx OrderItemServiceToChequeSale(IOrderServiceItem orderEntry, decimal? price = null, decimal? discountSum = null,
             decimal? increaseSum = null, decimal? sum = null)
         {
-            var num = 1;
             if (orderEntry == null)
             {
                 throw new ArgumentNullException(nameof(orderEntry));
@@ -702,18 +701,18 @@ namespace Brarovo.Front.Api.TorvoNia
 
             var resolvedPrice = (price != null ? price.GetValueOrDefault() : orderEntry.Cost);
             var resolvedSum = (sum != null ? sum.GetValueOrDefault() : orderEntry.ResultSum);
-            var discountSum1 = discountSum;
-            var increaseSum1 = increaseSum;
+            var resolvedDiscountSum = discountSum;
+            var resolvedIncreaseSum = increaseSum;
             if (discountSum == null && increaseSum == null)
             {
                 var discountAmount = resolvedPrice - resolvedSum;
                 if (discountAmount > decimal.Zero)
                 {
-                    discountSum1 = discountAmount;
+                    resolvedDiscountSum = discountAmount;
                 }
                 else if (discountAmount < decimal.Zero)
                 {
-                    increaseSum1 = Math.Abs(discountAmount);
+                    resolvedIncreaseSum = Math.Abs(discountAmount);
                 }
             }
 
@@ -722,12 +721,12 @@ namespace Brarovo.Front.Api.TorvoNia
                 GetPrintableProductName(orderEntry.Service, null),
                 orderEntry.Service.Number,
                 resolvedPrice,
-                (decimal)num,
+                1,
                 "",
                 0,
                 null,
-                discountSum1,
-                increaseSum1,
+                resolvedDiscountSum,
+                resolvedIncreaseSum,
                 resolvedSum,
                 "",
                 "")
@@ -739,21 +738,21 @@ namespace Brarovo.Front.Api.TorvoNia
             return cheque;
         }
 
-        private static string GetPrintableProductName(IProduct product, IProductSize serviceItem)
+        private static string GetPrintableProductName(IProduct product, IProductSize size)
         {
-            var serviceName = "";
-            if (serviceItem != null && serviceItem.Name != null)
+            var sizeName = "";
+            if (size != null && size.Name != null)
             {
-                serviceName = " " + serviceItem.Name;
+                sizeName = " " + size.Name;
             }
-            var cheuqeTitle = !string.IsNullOrEmpty(product.KitchenName) && TorvoNiaConfig.Instance.UseKitchenName
-                ? product.KitchenName + serviceName
-                : product.Name + serviceName;
-            if (cheuqeTitle.Length > 50)
+            var chequeTitle = !string.IsNullOrEmpty(product.KitchenName) && TorvoNiaConfig.Instance.UseKitchenName
+                ? product.KitchenName + sizeName
+                : product.Name + sizeName;
+            if (chequeTitle.Length > 50)
             {
-                cheuqeTitle = cheuqeTitle.Substring(0, 50);
+                chequeTitle = chequeTitle.Substring(0, 50);
             }
-            return cheuqeTitle;
+            return chequeTitle;
         }
 
         #endregion        
