@@ -24,13 +24,13 @@ namespace Brarovo.Front.Api.TorvoNia {
 			if(sessionKey != null) {
 				return true;
 			}
-			var LoginRequest = new LoginRequest {
+			var loginRequest = new LoginRequest {
 				KkmPassword = TorvoNiaConfig.Instance.KkmPassword,
 				CashierId = cashier,
 				Pin = pin
 			};
 			try {
-				var response = Login(LoginRequest);
+				var response = Login(loginRequest);
 				sessionKey = Convert.FromBase64String(response.SessionKey);
 				requestNumber = 0;
 				Log.InfoFormat("Device protocol version {0}.{1}, program version {2}.{3}.{4}", response.ProtocolVersionHi, response.ProtocolVersionLo,
@@ -83,9 +83,9 @@ namespace Brarovo.Front.Api.TorvoNia {
 						curAttempt = dataSyncAttempts;
 					}
 
-					Log.Warn($"Error Code (155) Data Sync is needed. Attempt {curAttempt}/5");
+					Log.Warn($"Error Code (155) Data Sync is needed. Attempt {curAttempt}/{MaxDataSyncAttempts}");
 
-					if(curAttempt >= 5) {
+					if(curAttempt >= MaxDataSyncAttempts) {
 						try { Log.Error("Синхронизация данных неуспешна: " + ex.Message); } catch { }
 						lock(gate) {
 							dataSyncAttempts = 0;
@@ -105,9 +105,9 @@ namespace Brarovo.Front.Api.TorvoNia {
 			}
 		}
 		void TryCloseTcp() {
-			var cTcpRequest = new CloseConnectionRequest();
+			var closeRequest = new CloseConnectionRequest();
 			try {
-				CloseTcp(cTcpRequest);
+				CloseTcp(closeRequest);
 			} catch(DeviceException ex) {
 				Log.InfoFormat("CloseTcp: {0}", ex.Message);
 			}
@@ -366,7 +366,6 @@ namespace Brarovo.Front.Api.TorvoNia {
 		static TcpClient CreateClientAndWriteRequest<TRequest>(TRequest request, TorvoNiaOperationCodes operationCode, Byte[] key) where TRequest : class {
 			TcpClient tcpClient = null;
 			try {
-				request.ToString();
 				if(request.ToString().Contains("CloseConnectionRequest")) {
 
 					tcpClient = new TcpClient();
@@ -401,29 +400,29 @@ namespace Brarovo.Front.Api.TorvoNia {
 			if(networkStream == null) {
 				throw new ArgumentNullException(nameof(networkStream));
 			}
-			var commonBytes = ReadExact(networkStream, 11);
-			var bytes = commonBytes.Skip(7).Take(2).ToArray();
+			var header = ReadExact(networkStream, TorvoNiaSerializer.MinResponseLength);
+			var bytes = header.Skip(7).Take(2).ToArray();
 
 			if(BitConverter.IsLittleEndian) {
 				Array.Reverse(bytes);
 			}
-			var num = BitConverter.ToInt16(bytes, 0);
-			if(num < 0) {
-				throw new DeviceException(TorvoNiaLocalResources.IncorrectReponseError);
+			var payloadLength = BitConverter.ToInt16(bytes, 0);
+			if(payloadLength < 0) {
+				throw new DeviceException(TorvoNiaLocalResources.IncorrectResponseError);
 			}
-			var totalLength = 11 + num;
+			var totalLength = TorvoNiaSerializer.MinResponseLength + payloadLength;
 			if(totalLength > MaxPacketSize) {
 				Log.ErrorFormat("Incorrect response packet length: {0}, max allowed: {1}", totalLength, MaxPacketSize);
-				throw new DeviceException(TorvoNiaLocalResources.IncorrectReponseError);
+				throw new DeviceException(TorvoNiaLocalResources.IncorrectResponseError);
 			}
-			if(num == 0) {
-				return commonBytes;
+			if(payloadLength == 0) {
+				return header;
 			}
-			var elem = ReadExact(networkStream, num);
-			var originalArray = new Byte[totalLength];
-			Buffer.BlockCopy(commonBytes, 0, originalArray, 0, commonBytes.Length);
-			Buffer.BlockCopy(elem, 0, originalArray, commonBytes.Length, elem.Length);
-			return originalArray;
+			var payload = ReadExact(networkStream, payloadLength);
+			var packet = new Byte[totalLength];
+			Buffer.BlockCopy(header, 0, packet, 0, header.Length);
+			Buffer.BlockCopy(payload, 0, packet, header.Length, payload.Length);
+			return packet;
 		}
 
 		static Byte[] ReadExact(Stream stream, Int32 length) {

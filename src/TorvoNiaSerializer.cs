@@ -47,7 +47,7 @@ namespace Brarovo.Front.Api.TorvoNia
 
     public static class TorvoNiaSerializer
     {
-        private const int MinResponseLength = 11;
+        internal const int MinResponseLength = 11;
         private const short ResponseCodeOk = 200;
         private const int VersionOffset = 6;
 
@@ -189,7 +189,7 @@ namespace Brarovo.Front.Api.TorvoNia
             if (data.Length < MinResponseLength)
             {
                 Log.ErrorFormat("Incorrect response length: {0}", data.Length);
-                throw new DeviceException(TorvoNiaLocalResources.IncorrectReponseError);
+                throw new DeviceException(TorvoNiaLocalResources.IncorrectResponseError);
             }
 
             var responseCode = BitConverter.ToInt16(BitConverter.IsLittleEndian
@@ -217,7 +217,7 @@ namespace Brarovo.Front.Api.TorvoNia
                 if (expectedLength != actualLength)
                 {
                     Log.ErrorFormat("Incorrect data length: {0}, expected: {1}", actualLength, expectedLength);
-                    throw new DeviceException(TorvoNiaLocalResources.IncorrectReponseError);
+                    throw new DeviceException(TorvoNiaLocalResources.IncorrectResponseError);
                 }
 
                 var encrypted = data.Skip(MinResponseLength).Take(expectedLength).ToArray();

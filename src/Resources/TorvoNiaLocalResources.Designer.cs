@@ -87,7 +87,7 @@ namespace Brarovo.Front.Api.TorvoNia.Resources
         internal static string ErrorDescription_500 => Get(nameof(ErrorDescription_500));
         internal static string ErrorDescription_615 => Get(nameof(ErrorDescription_615));
         internal static string ErrorUnknown => Get(nameof(ErrorUnknown));
-        internal static string IncorrectReponseError => Get(nameof(IncorrectReponseError));
+        internal static string IncorrectResponseError => Get(nameof(IncorrectResponseError));
         internal static string LoginError => Get(nameof(LoginError));
         internal static string No => Get(nameof(No));
         internal static string NoResponseError => Get(nameof(NoResponseError));
