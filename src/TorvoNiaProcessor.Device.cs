@@ -27,9 +27,9 @@ namespace Brarovo.Front.Api.TorvoNia
 	{
 		private static void ResolveColumn(TorvoNiaOrders context, string name, string type, string defaultValue = "0")
 		{
-			if (context.ExecuteQuery<int>("SELECT COUNT(COLUMN_NAME) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Orders' AND COLUMN_NAME = {0}", name).First<int>() == 0)
+			if (context.ExecuteQuery<int>("SELECT COUNT(COLUMN_NAME) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Orders' AND COLUMN_NAME = {0}", name).First() == 0)
 			{
-				context.ExecuteCommand("ALTER TABLE Orders ADD COLUMN " + name + " " + type + " NOT NULL DEFAULT " + defaultValue, Array.Empty<object>());
+				context.ExecuteCommand("ALTER TABLE Orders ADD COLUMN " + name + " " + type + " NOT NULL DEFAULT " + defaultValue);
 			}
 		}
 
@@ -57,7 +57,7 @@ namespace Brarovo.Front.Api.TorvoNia
 		{
 			get
 			{
-				return "TorvoNia";
+				return CashRegisterName;
 			}
 		}
 
@@ -65,7 +65,7 @@ namespace Brarovo.Front.Api.TorvoNia
 		{
 			get
 			{
-				return "TorvoNia";
+				return CashRegisterName;
 			}
 		}
 
@@ -73,26 +73,26 @@ namespace Brarovo.Front.Api.TorvoNia
 		{
 			get
 			{
-				return "TorvoNia";
+				return CashRegisterDescription;
 			}
 		}
 
-		private Brarovo.Front.Api.Data.Device.Settings.DeviceSettings DefaultDeviceSettings()
+		private DeviceSettings DefaultDeviceSettings()
 		{
-			return new Brarovo.Front.Api.Data.Device.Settings.CashRegisterSettings
+			return new CashRegisterSettings
 			{
 				FactoryCode = this.FactoryCode,
 				Description = this.Description,
-				Settings = new List<Brarovo.Front.Api.Data.Device.Settings.DeviceSetting>(),
-				FiscalRegisterTaxItems = new List<Brarovo.Front.Api.Data.Device.Results.FiscalRegisterTaxItem>(),
-				FiscalRegisterPaymentTypes = new List<Brarovo.Front.Api.Data.Device.Settings.FiscalRegisterPaymentType>(),
-				OfdProtocolVersion = new Brarovo.Front.Api.Data.Device.Settings.DeviceCustomEnumSetting
+				Settings = new List<DeviceSetting>(),
+				FiscalRegisterTaxItems = new List<FiscalRegisterTaxItem>(),
+				FiscalRegisterPaymentTypes = new List<FiscalRegisterPaymentType>(),
+				OfdProtocolVersion = new DeviceCustomEnumSetting
 				{
 					Name = "OfdProtocolVersion",
 					Label = "FFD Version",
-					Values = new List<Brarovo.Front.Api.Data.Device.Settings.DeviceCustomEnumSettingValue>
+					Values = new List<DeviceCustomEnumSettingValue>
 					{
-						new Brarovo.Front.Api.Data.Device.Settings.DeviceCustomEnumSettingValue
+						new DeviceCustomEnumSettingValue
 						{
 							Name = "",
 							IsDefault = true,
@@ -103,26 +103,26 @@ namespace Brarovo.Front.Api.TorvoNia
 			};
 		}
 
-		public Brarovo.Front.Api.Data.Device.Results.DeviceInfo GetDeviceInfo()
+		public DeviceInfo GetDeviceInfo()
 		{
-			TorvoNiaProcessor.Log.Info("GetDeviceInfo");
-			if (this.deviceSettings == null)
+			Log.Info("GetDeviceInfo");
+			if (deviceSettings == null)
 			{
-				this.deviceSettings = new Brarovo.Front.Api.Data.Device.Settings.CashRegisterSettings
+				deviceSettings = new CashRegisterSettings
 				{
 					FactoryCode = this.FactoryCode,
 					Description = this.Description,
-					FriendlyName = "TorvoNia",
-					Settings = new List<Brarovo.Front.Api.Data.Device.Settings.DeviceSetting>(),
-					FiscalRegisterTaxItems = new List<Brarovo.Front.Api.Data.Device.Results.FiscalRegisterTaxItem>(),
-					FiscalRegisterPaymentTypes = new List<Brarovo.Front.Api.Data.Device.Settings.FiscalRegisterPaymentType>(),
-					OfdProtocolVersion = new Brarovo.Front.Api.Data.Device.Settings.DeviceCustomEnumSetting
+					FriendlyName = CashRegisterName,
+					Settings = new List<DeviceSetting>(),
+					FiscalRegisterTaxItems = new List<FiscalRegisterTaxItem>(),
+					FiscalRegisterPaymentTypes = new List<FiscalRegisterPaymentType>(),
+					OfdProtocolVersion = new DeviceCustomEnumSetting
 					{
 						Name = "OfdProtocolVersion",
 						Label = "FFD Version",
-						Values = new List<Brarovo.Front.Api.Data.Device.Settings.DeviceCustomEnumSettingValue>
+						Values = new List<DeviceCustomEnumSettingValue>
 						{
-							new Brarovo.Front.Api.Data.Device.Settings.DeviceCustomEnumSettingValue
+							new DeviceCustomEnumSettingValue
 							{
 								Name = "",
 								IsDefault = true,
@@ -132,66 +132,66 @@ namespace Brarovo.Front.Api.TorvoNia
 					}
 				};
 			}
-			return new Brarovo.Front.Api.Data.Device.Results.DeviceInfo(this.state, this.state.ToString(), this.deviceSettings);
+			return new DeviceInfo(state, state.ToString(), deviceSettings);
 		}
 
 		public void Start()
 		{
-			TorvoNiaProcessor.Log.Info("Start");
+			Log.Info("Start");
 			if (!TorvoNiaConfig.Instance.IsConfigured())
 			{
-				PluginContext.Operations.AddErrorMessage(TorvoNiaLocalResources.PluginNotConfigured, "TorvoNia", new TimeSpan?(TimeSpan.FromSeconds(30.0)));
-				this.state = Brarovo.Front.Api.Data.Device.State.Stopped;
+				PluginContext.Operations.AddErrorMessage(TorvoNiaLocalResources.PluginNotConfigured, CashRegisterName, TimeSpan.FromSeconds(30));
+				state = State.Stopped;
 				return;
 			}
-			this.state = Brarovo.Front.Api.Data.Device.State.Running;
+			state = State.Running;
 		}
 
 		public void Stop()
 		{
-			TorvoNiaProcessor.Log.Info("Stop");
-			this.state = Brarovo.Front.Api.Data.Device.State.Stopped;
+			Log.Info("Stop");
+			state = State.Stopped;
 		}
 
-		public void Setup(Brarovo.Front.Api.Data.Device.Settings.DeviceSettings newSettings)
+		public void Setup(DeviceSettings newSettings)
 		{
 			if (newSettings == null)
 			{
-				throw new ArgumentNullException("newSettings");
+				throw new ArgumentNullException(nameof(newSettings));
 			}
-			this.deviceSettings = (Brarovo.Front.Api.Data.Device.Settings.CashRegisterSettings)newSettings;
-			TorvoNiaProcessor.Log.Info("Setup");
+			deviceSettings = (CashRegisterSettings)newSettings;
+			Log.Info("Setup");
 			if (newSettings.Autorun)
 			{
-				this.state = Brarovo.Front.Api.Data.Device.State.Running;
+				state = State.Running;
 			}
 		}
 
 		public void RemoveDevice()
 		{
-			TorvoNiaProcessor.Log.Info("RemoveDevice");
-			this.state = Brarovo.Front.Api.Data.Device.State.Stopped;
+			Log.Info("RemoveDevice");
+			state = State.Stopped;
 		}
 
-		public Brarovo.Front.Api.Data.Device.Results.CashRegisterResult DoCheque(Brarovo.Front.Api.Data.Device.Tasks.ChequeTask chequeTask, IViewManager viewManager, IOperationDataContext context)
+		public CashRegisterResult DoCheque(ChequeTask chequeTask, IViewManager viewManager, IOperationDataContext context)
 		{
-			TorvoNiaProcessor.Log.Info("DoCheque");
+			Log.Info("DoCheque");
 			int fiscalNumber = PluginHelpers.TorvoNiaContext.GetFiscalNumber(chequeTask.OrderId);
-			TorvoNiaProcessor.Log.Info(string.Format("Fiscal doc number for order {0} from DB: {1}", chequeTask.OrderId, fiscalNumber));
-			TorvoNiaProcessor.Log.Info(string.Format("DoCheque fiscalNumber: {0}", fiscalNumber));
-			return new Brarovo.Front.Api.Data.Device.Results.CashRegisterResult(null, null, null, null, new int?(fiscalNumber), new int?(fiscalNumber), null, null, null, null, null);
+			Log.Info(string.Format("Fiscal doc number for order {0} from DB: {1}", chequeTask.OrderId, fiscalNumber));
+			Log.Info(string.Format("DoCheque fiscalNumber: {0}", fiscalNumber));
+			return new CashRegisterResult(null, null, null, null, fiscalNumber, fiscalNumber, null, null, null, null, null);
 		}
 
-		public Brarovo.Front.Api.Data.Device.Results.CashRegisterResult GetCashRegisterData()
+		public CashRegisterResult GetCashRegisterData()
 		{
-			return new Brarovo.Front.Api.Data.Device.Results.CashRegisterResult(null, null, null, null, null, null, null, null, null, null, null);
+			return new CashRegisterResult(null, null, null, null, null, null, null, null, null, null, null);
 		}
 
-		public Brarovo.Front.Api.Data.Device.Results.CashRegisterResult DoZReport(ICafeSession cafeSession, ZReportTask task, IUser cashier, IViewManager viewManager)
+		public CashRegisterResult DoZReport(ICafeSession cafeSession, ZReportTask task, IUser cashier, IViewManager viewManager)
 		{
 			if (TorvoNiaConfig.Instance.DoZReport)
 			{
-				TorvoNiaProcessor.Log.Info("DoZReport");
+				Log.Info("DoZReport");
 				DateTime now = DateTime.UtcNow;
 				DateTime startDate = new DateTime(now.Year, now.Month, now.Day, 0, 0, 0);
 				DateTime endDate = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second);
@@ -202,28 +202,28 @@ namespace Brarovo.Front.Api.TorvoNia
 					ReportType = 2,
 					StartDate = startDate.ToUnixTime(false) * 1000L,
 					EndDate = endDate.ToUnixTime(false) * 1000L,
-					RequestNumber = this.GenerateRequestNumber(),
+					RequestNumber = GenerateRequestNumber(),
 					CashierId = TorvoNiaConfig.Instance.CashierId
 				};
-				this.XzReport(printReportRequest);
+				XzReport(printReportRequest);
 			}
 			else
 			{
-				TorvoNiaProcessor.Log.Info("Skip DoZReport");
+				Log.Info("Skip DoZReport");
 			}
-			return new Brarovo.Front.Api.Data.Device.Results.CashRegisterResult(null, null, null, null, null, null, null, null, null, null, null);
+			return new CashRegisterResult(null, null, null, null, null, null, null, null, null, null, null);
 		}
 
-		public Brarovo.Front.Api.Data.Device.Results.CashRegisterStatus GetCashRegisterStatus(GetCashRegisterStatusTask task)
+		public CashRegisterStatus GetCashRegisterStatus(GetCashRegisterStatusTask task)
 		{
-			return new Brarovo.Front.Api.Data.Device.Results.CashRegisterStatus();
+			return new CashRegisterStatus();
 		}
 
-		public Brarovo.Front.Api.Data.Device.Results.CashRegisterResult DoXReport(XReportTask task, IUser cashier, IViewManager viewManager)
+		public CashRegisterResult DoXReport(XReportTask task, IUser cashier, IViewManager viewManager)
 		{
 			if (TorvoNiaConfig.Instance.DoXReport)
 			{
-				TorvoNiaProcessor.Log.Info("DoXReport");
+				Log.Info("DoXReport");
 				DateTime sessionStartDateTime = CommonStorage.Instance.SessionStartDateTime;
 				DateTime now = DateTime.UtcNow;
 				DateTime startDate = new DateTime(now.Year, now.Month, now.Day, 0, 0, 0);
@@ -234,33 +234,33 @@ namespace Brarovo.Front.Api.TorvoNia
 					ReportType = 1,
 					StartDate = startDate.ToUnixTime(false) * 1000L,
 					EndDate = endDate.ToUnixTime(false) * 1000L,
-					RequestNumber = this.GenerateRequestNumber(),
+					RequestNumber = GenerateRequestNumber(),
 					CashierId = TorvoNiaConfig.Instance.CashierId
 				};
-				this.XzReport(printReportRequest);
+				XzReport(printReportRequest);
 			}
 			else
 			{
-				TorvoNiaProcessor.Log.Info("Skip DoXReport");
+				Log.Info("Skip DoXReport");
 			}
-			return new Brarovo.Front.Api.Data.Device.Results.CashRegisterResult(null, null, null, null, null, null, null, null, null, null, null);
+			return new CashRegisterResult(null, null, null, null, null, null, null, null, null, null, null);
 		}
 
-		public Brarovo.Front.Api.Data.Device.Results.CashRegisterResult DoOpenSession(OpenSessionTask task, IUser cashier, IViewManager viewManager)
+		public CashRegisterResult DoOpenSession(OpenSessionTask task, IUser cashier, IViewManager viewManager)
 		{
 			CommonStorage.Instance.SessionStartDateTime = DateTime.Now;
 			CommonStorage.Instance.Save();
-			return new Brarovo.Front.Api.Data.Device.Results.CashRegisterResult(null, null, null, null, null, null, null, null, null, null, null);
+			return new CashRegisterResult(null, null, null, null, null, null, null, null, null, null, null);
 		}
 
-		public Brarovo.Front.Api.Data.Device.Results.CashRegisterResult DoPayIn(PayInTask task, IUser cashier, IViewManager viewManager)
+		public CashRegisterResult DoPayIn(PayInTask task, IUser cashier, IViewManager viewManager)
 		{
-			return new Brarovo.Front.Api.Data.Device.Results.CashRegisterResult(null, null, null, null, null, null, null, null, null, null, null);
+			return new CashRegisterResult(null, null, null, null, null, null, null, null, null, null, null);
 		}
 
-		public Brarovo.Front.Api.Data.Device.Results.CashRegisterResult DoPayOut(PayOutTask task, IUser cashier, IViewManager viewManager)
+		public CashRegisterResult DoPayOut(PayOutTask task, IUser cashier, IViewManager viewManager)
 		{
-			return new Brarovo.Front.Api.Data.Device.Results.CashRegisterResult(null, null, null, null, null, null, null, null, null, null, null);
+			return new CashRegisterResult(null, null, null, null, null, null, null, null, null, null, null);
 		}
 
 		public void OpenDrawer(IUser cashier, IViewManager viewManager)
@@ -274,7 +274,7 @@ namespace Brarovo.Front.Api.TorvoNia
 
 		public QueryInfoResult GetQueryInfo()
 		{
-			TorvoNiaProcessor.Log.Info("GetQueryInfo");
+			Log.Info("GetQueryInfo");
 			QueryInfoResult result;
 			try
 			{
@@ -282,39 +282,39 @@ namespace Brarovo.Front.Api.TorvoNia
 				supportedCommands.Add(new SupportedCommand("DataSync", TorvoNiaLocalResources.DataSyncButton));
 				supportedCommands.Add(new SupportedCommand("CloseTcp", "Close Connection"));
 				supportedCommands.Add(new SupportedCommand("braratroCardAuth", "braratro Card Auth"));
-				TorvoNiaProcessor.Log.Info("GetQueryInfo Ok");
+				Log.Info("GetQueryInfo Ok");
 				result = new QueryInfoResult(supportedCommands, false);
 			}
 			catch (Exception ex)
 			{
 				LogException(ex, "GetQueryInfo");
-				throw new DeviceException(ex.Message, Array.Empty<object>());
+				throw new DeviceException(ex.Message);
 			}
 			return result;
 		}
 
-		public Brarovo.Front.Api.Data.Device.Results.DirectIoResult DirectIo(DirectIoTask task, IUser cashier)
+		public DirectIoResult DirectIo(DirectIoTask task, IUser cashier)
 		{
 			DirectIoResult result = new DirectIoResult();
-			PluginContext.Log.InfoFormat("Device: '{0} ({1})'. DirectIo.", this.DeviceName, this.DeviceId);
-			TorvoNiaProcessor.Log.Info("DirectIo Command: " + task.Command.Name);
+			PluginContext.Log.InfoFormat("Device: '{0} ({1})'. DirectIo.", DeviceName, DeviceId);
+			Log.Info("DirectIo Command: " + task.Command.Name);
 			try
 			{
 				if (task.Command.Name.ToString() == "DataSync")
 				{
-					TorvoNiaProcessor.Log.Info("DirectIo Command :: " + task.Command.Name + " :: Data Sync)");
-					this.TryDataSync();
+					Log.Info("DirectIo Command :: " + task.Command.Name + " :: Data Sync)");
+					TryDataSync();
 					result = new DirectIoResult(new Brarovo.Front.Api.Data.Device.Results.Document(), TorvoNiaLocalResources.DataSyncOK);
 				}
 				if (task.Command.Name.ToString() == "CloseTcp")
 				{
-					TorvoNiaProcessor.Log.Info("DirectIo Command :: " + task.Command.Name);
-					this.TryCloseTcp();
+					Log.Info("DirectIo Command :: " + task.Command.Name);
+					TryCloseTcp();
 					result = new DirectIoResult(new Brarovo.Front.Api.Data.Device.Results.Document(), "Close TCP Finished");
 				}
 				if (task.Command.Name.ToString() == "braratroCardAuth")
 				{
-					TorvoNiaProcessor.Log.Info("DirectIo Command :: " + task.Command.Name);
+					Log.Info("DirectIo Command :: " + task.Command.Name);
 					string token;
 					string error = "braratroCard не настроен";
 					bool authorized = TorvoNiaConfig.Instance.IsBraratroCardConfigured() && new braratroCardPackets().getAccessToken(out token, out error) && !string.IsNullOrEmpty(token);
@@ -324,14 +324,14 @@ namespace Brarovo.Front.Api.TorvoNia
 			catch (DeviceException ex)
 			{
 				LogException(ex, "DirectIo");
-				throw new DeviceException(ex.Message, Array.Empty<object>());
+				throw new DeviceException(ex.Message);
 			}
 			return result;
 		}
 
-		public Brarovo.Front.Api.Data.Device.Results.CashRegisterResult DoBillCheque(BillTask billTask, IViewManager viewManager)
+		public CashRegisterResult DoBillCheque(BillTask billTask, IViewManager viewManager)
 		{
-			return new Brarovo.Front.Api.Data.Device.Results.CashRegisterResult(null, null, null, null, null, null, null, null, null, null, null);
+			return new CashRegisterResult(null, null, null, null, null, null, null, null, null, null, null);
 		}
 
 		public void CustomerDisplayIdle(TimeSpan timeToIdle)
@@ -380,31 +380,31 @@ namespace Brarovo.Front.Api.TorvoNia
 
 		private static readonly DateTime BaseDateTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Local);
 
-		private static readonly Dictionary<string, Func<Brarovo.Front.Api.TorvoNia.OrdersStorage.Orders, object>> TorvoNiaAttributes = new Dictionary<string, Func<Brarovo.Front.Api.TorvoNia.OrdersStorage.Orders, object>>
+		private static readonly Dictionary<string, Func<Orders, object>> TorvoNiaAttributes = new Dictionary<string, Func<Orders, object>>
 		{
 			{
 				"lotteryCondition",
-				(Brarovo.Front.Api.TorvoNia.OrdersStorage.Orders item) => item.Prize
+				item => item.Prize
 			},
 			{
 				"taxTypeCondition",
-				(Brarovo.Front.Api.TorvoNia.OrdersStorage.Orders item) => item.TaxType
+				item => item.TaxType
 			},
 			{
 				"chequeTypeCondition",
-				(Brarovo.Front.Api.TorvoNia.OrdersStorage.Orders _) => TorvoNiaProcessor.isRefundCheque ? 1 : 0
+				_ => isRefundCheque ? 1 : 0
 			},
 			{
 				"partnerTinRequested",
-				(Brarovo.Front.Api.TorvoNia.OrdersStorage.Orders item) => item.PartnerTinRequested ? 1 : 0
+				item => item.PartnerTinRequested ? 1 : 0
 			},
 			{
 				"verificationNumberCondition",
-				(Brarovo.Front.Api.TorvoNia.OrdersStorage.Orders item) => (string.IsNullOrEmpty(item.VerificationNumber) ? 0 : 1)
+				item => (string.IsNullOrEmpty(item.VerificationNumber) ? 0 : 1)
 			},
 			{
 				"rrnCondition",
-				(Brarovo.Front.Api.TorvoNia.OrdersStorage.Orders item) => (string.IsNullOrEmpty(item.Rrn) ? 0 : 1)
+				item => (string.IsNullOrEmpty(item.Rrn) ? 0 : 1)
 			}
 		};
 
@@ -412,23 +412,23 @@ namespace Brarovo.Front.Api.TorvoNia
 		{
 			{
 				"IsPrepayment",
-				new ValueTuple<Type, string>(typeof(bool), "0")
+				(typeof(bool), "0")
 			},
 			{
 				"CashSum",
-				new ValueTuple<Type, string>(typeof(decimal?), "0")
+				(typeof(decimal?), "0")
 			},
 			{
 				"CardSum",
-				new ValueTuple<Type, string>(typeof(decimal?), "0")
+				(typeof(decimal?), "0")
 			},
 			{
 				"braratroOrderNumber",
-				new ValueTuple<Type, string>(typeof(int?), "0")
+				(typeof(int?), "0")
 			},
 			{
 				"EditTimeStamp",
-				new ValueTuple<Type, string>(typeof(long?), DateTime.UtcNow.ToUnixTime(false).ToString(CultureInfo.InvariantCulture))
+				(typeof(long?), DateTime.UtcNow.ToUnixTime(false).ToString(CultureInfo.InvariantCulture))
 			}
 		};
 
@@ -474,14 +474,14 @@ namespace Brarovo.Front.Api.TorvoNia
 
 			public ChequeSaleEx(Guid orderItemId, string name, string code, decimal? price, decimal? amount, string guestName, int section, decimal? vat, decimal? discountSum, decimal? increaseSum, decimal? sum, string taxId, string cookingPlaceName) : base(name, code, price, amount, guestName, section, vat, discountSum, increaseSum, sum, taxId, ChequeTransferType.None)
 			{
-				this.OrderItemId = orderItemId;
-				this.CookingPlaceName = cookingPlaceName;
+				OrderItemId = orderItemId;
+				CookingPlaceName = cookingPlaceName;
 			}
 		}
 
 		private sealed class SaleItemData
 		{
-			public TorvoNiaProcessor.ChequeSaleEx Source { get; set; }
+			public ChequeSaleEx Source { get; set; }
 
 			public decimal FiscalSum { get; set; }
 
