@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using Newtonsoft.Json;
-using Brarovo.Front.Api.TorvoNia.braratroCard;
 
 namespace Brarovo.Front.Api.TorvoNia.braratroCard
 {
@@ -37,11 +36,10 @@ namespace Brarovo.Front.Api.TorvoNia.braratroCard
             // Credentials travel as query string values. Each is escaped with Uri.EscapeDataString
             // and sent as an empty string when unset, so a login of a&b goes out as a%26b.
             HttpWebRequest apiRequest = (HttpWebRequest)WebRequest.Create(
-                TorvoNiaConfig.Instance.BraratroCardHost + path + "?userName=" + Uri.EscapeDataString(TorvoNiaConfig.Instance.BraratroCardLogin ?? "") + "&password=" + Uri.EscapeDataString(TorvoNiaConfig.Instance.BraratroCardPassword ?? ""));
+                host + path + "?userName=" + Uri.EscapeDataString(TorvoNiaConfig.Instance.BraratroCardLogin ?? "") + "&password=" + Uri.EscapeDataString(TorvoNiaConfig.Instance.BraratroCardPassword ?? ""));
             apiRequest.ContentType = "application/json";
-            // Timeout is in milliseconds, so this is 30 seconds, the same limit the billing calls
-            // set directly.
-            apiRequest.Timeout = (Int32.Parse("30")) * 1000;
+            // Timeout is in milliseconds, so this is 30 seconds, the same limit the billing calls set.
+            apiRequest.Timeout = 30000;
 
             string apiResponse = "";
 
@@ -79,7 +77,7 @@ namespace Brarovo.Front.Api.TorvoNia.braratroCard
                         // The null-conditional reads in the next log line keep it from throwing
                         // when the body is no error object.
                         ApiErrorResponse error = null;
-                        try { error = Newtonsoft.Json.JsonConvert.DeserializeObject<ApiErrorResponse>(apiResponse); } catch (JsonException) { }
+                        try { error = JsonConvert.DeserializeObject<ApiErrorResponse>(apiResponse); } catch (JsonException) { }
                         PluginContext.Log.Error(string.Format("Error message: {0}, Status: {1}", error?.message, error?.httpStatusCode));
                         
                         if (error != null)
@@ -653,7 +651,7 @@ namespace Brarovo.Front.Api.TorvoNia.braratroCard
             public object ChequeFooter { get; set; }
 
             [JsonProperty("loyatyResult")]
-            public LoyatyResult LoyatyResult { get; set; }
+            public LoyaltyResult LoyaltyResult { get; set; }
 
             [JsonProperty("userData")]
             public UserData UserData { get; set; }
@@ -740,7 +738,7 @@ namespace Brarovo.Front.Api.TorvoNia.braratroCard
         /// Members typed as object or List&lt;object&gt; are deserialized by Newtonsoft into JToken
         /// values, keeping their JSON without a fixed shape.
         /// </summary>
-        public class LoyatyResult
+        public class LoyaltyResult
         {
             [JsonProperty("activatedCoupon")]
             public object ActivatedCoupon { get; set; }
