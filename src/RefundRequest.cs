@@ -33,7 +33,7 @@ namespace Brarovo.Front.Api.TorvoNia
         public string CardAmountForReturn;
 
         [DataMember(Name = "prePaymentAmountForReturn", EmitDefaultValue = false)]
-        public string prePaymentAmountForReturn;
+        public string PrePaymentAmountForReturn;
 
         [DataMember(Name = "rrn", EmitDefaultValue = false)]
         public string RefundRRN;

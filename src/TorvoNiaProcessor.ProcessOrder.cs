@@ -719,7 +719,7 @@ namespace Brarovo.Front.Api.TorvoNia
                     }
                     if (receiptInfo.Ppu != null)
                     {
-                        refundRequest.prePaymentAmountForReturn = receiptInfo.Ppu != "0" ? receiptInfo.Ppu : null;
+                        refundRequest.PrePaymentAmountForReturn = receiptInfo.Ppu != "0" ? receiptInfo.Ppu : null;
                     }
 
                     var refundResponse = Refund(refundRequest);
