@@ -177,7 +177,7 @@ namespace Brarovo.Front.Api.TorvoNia
 		public int DebugMode => int.TryParse(GetAppSetting("DebugMode"), out var dm) ? dm : 0;
 		public string ServiceBonusProgram => GetAppSetting("ServiceBonusProgram") ?? string.Empty;
 
-		private static System.Collections.Generic.Dictionary<string, System.Tuple<string, string>> migratedOldPaymentTypes = null;
+		private static Dictionary<string, Tuple<string, string>> migratedOldPaymentTypes = null;
 
 		private static string GetAppConfigPath()
 		{
@@ -672,11 +672,11 @@ namespace Brarovo.Front.Api.TorvoNia
 				}
 
 				// Open config (either the new newPath just created or the legacy-skeleton)
-				var nfm = new ExeConfigurationFileMap { ExeConfigFilename = newPath };
+				var fileMap = new ExeConfigurationFileMap { ExeConfigFilename = newPath };
 				Configuration cfg;
 				try
 				{
-					cfg = ConfigurationManager.OpenMappedExeConfiguration(nfm, ConfigurationUserLevel.None);
+					cfg = ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
 				}
 				catch (ConfigurationErrorsException cee)
 				{
@@ -738,9 +738,9 @@ namespace Brarovo.Front.Api.TorvoNia
 
 					// persist to static field so ValidatePaymentTypes (later invoked) sees it
 					if (migratedOldPaymentTypes == null) migratedOldPaymentTypes = new Dictionary<string, Tuple<string, string>>(StringComparer.OrdinalIgnoreCase);
-					foreach (var kvpii in legacyNewConfigPaymentMap)
+					foreach (var payment in legacyNewConfigPaymentMap)
 					{
-						migratedOldPaymentTypes[kvpii.Key] = kvpii.Value;
+						migratedOldPaymentTypes[payment.Key] = payment.Value;
 					}
 
 					PluginContext.Log?.Info($"Applied legacy PaymentTypes from new-config into template, items={rootEl.SelectNodes("Item")?.Count ?? 0}");
@@ -1057,7 +1057,7 @@ namespace Brarovo.Front.Api.TorvoNia
 				}
 			}
 
-			// Desiralize existing setting value (single <value> containing inner xml)
+			// Deserialize existing setting value (single <value> containing inner xml)
 			var existingDoc = new XmlDocument();
 			XmlElement existingRoot = null;
 

@@ -38,19 +38,19 @@ namespace Brarovo.Front.Api.TorvoNia
         }
 
         /// <inheritdoc />
-        public string CodeName => TorvoNiaPlugin.CashRegisterName;
+        public string CodeName => CashRegisterName;
 
         /// <summary>
         /// Gets the unique identifier of a factory to create a new device
         /// "TorvoNia"
         /// </summary>
-        public string FactoryCode => TorvoNiaPlugin.CashRegisterName;
+        public string FactoryCode => CashRegisterName;
 
         /// <summary>
         /// Gets a factory description
         /// "TorvoNia fiscal plugin"
         /// </summary>
-        public string Description => TorvoNiaPlugin.CashRegisterDescription;
+        public string Description => CashRegisterDescription;
 
         /// <summary>
         /// Gets a sample of settings for creating a device

@@ -112,13 +112,13 @@ namespace TorvoNia.OrdersStorageMigration
                         // Initialize creates the schema on the new, empty candidate file before
                         // any row is copied.
                         SQLiteOrdersDatabase.Initialize(candidate);
-                        using (SQLiteConnection target2 = SQLiteOrdersDatabase.Open(candidate))
+                        using (SQLiteConnection targetConnection = SQLiteOrdersDatabase.Open(candidate))
                         {
-                            rows = CopyRows(sourceConnection, target2, available);
+                            rows = CopyRows(sourceConnection, targetConnection, available);
                             // Verification rereads the source instead of trusting what CopyRows
                             // inserted, and it also checks the row count CopyRows returned.
-                            VerifyRows(sourceConnection, target2, available, rows);
-                            using (SQLiteCommand integrity = target2.CreateCommand())
+                            VerifyRows(sourceConnection, targetConnection, available, rows);
+                            using (SQLiteCommand integrity = targetConnection.CreateCommand())
                             {
                                 integrity.CommandText = "PRAGMA integrity_check;";
                                 // integrity_check returns the single text ok when it finds no
