@@ -8,7 +8,7 @@ using Brarovo.Front.Api.Data.Security;
 
 namespace Brarovo.Front.Api.TorvoNia.Common
 {
-    internal static class AddOperationServiceExtensions
+    internal static class OperationServiceExtensions
     {
         private const string Pin = "PLUGIN_USER_PIN";
 
@@ -21,7 +21,7 @@ namespace Brarovo.Front.Api.TorvoNia.Common
         {
             if (operationService == null)
             {
-                throw new ArgumentNullException("operationService");
+                throw new ArgumentNullException(nameof(operationService));
             }
 
             try
