@@ -1,4 +1,4 @@
-// Stand-in loyalty card service (a billing service, so a plain stand-in): a small HTTP server on
+// Stand-in loyalty card service: a small HTTP server on
 // 127.0.0.1 answering the three calls that the plug-in makes, from a data file of guests' wallets
 // and orders' applicable campaigns. Tokens are made at each sign-in and checked on every call.
 using System;

@@ -1,4 +1,4 @@
-// Stand-in fiscal register (a device, so a plain stand-in): a TCP server on 127.0.0.1 that speaks
+// Stand-in fiscal register: a TCP server on 127.0.0.1 that speaks
 // the register's packet protocol and computes its answers from the requests. It keeps its receipts
 // in memory; a new session key is made at each login, so a key from before a restart opens nothing.
 using System;

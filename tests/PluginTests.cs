@@ -13,8 +13,8 @@ using Xunit;
 
 namespace Brarovo.Front.Api.TorvoNia.Tests
 {
-    /// <summary>One test a job, through the plug-in as the host joins it, against the register stand-in.</summary>
-    public class JobTests
+    /// <summary>The plug-in's operations, through the plug-in as the host joins it, against the register stand-in.</summary>
+    public class PluginTests
     {
         private static readonly User Cashier = new User { Name = "Кассир" };
 
