@@ -67,8 +67,8 @@ namespace Brarovo.Front.Api.TorvoNia
 					return raw;
 				}
 
-				var section2 = ConfigurationManager.GetSection("userSettings/Brarovo.Front.Api.TorvoNia.Properties.Settings") as ClientSettingsSection;
-				raw = ReadSettingValue(section2, name);
+				var userSection = ConfigurationManager.GetSection("userSettings/Brarovo.Front.Api.TorvoNia.Properties.Settings") as ClientSettingsSection;
+				raw = ReadSettingValue(userSection, name);
 				if (!string.IsNullOrEmpty(raw))
 				{
 					return raw;
@@ -231,8 +231,8 @@ namespace Brarovo.Front.Api.TorvoNia
 						}
 					}
 
-					var section2 = ConfigurationManager.GetSection("applicationSettings/Brarovo.Front.Api.TorvoNia.Properties.Settings") as ClientSettingsSection;
-					raw = ReadSettingValue(section2, "BeforeCheque");
+					var appSection = ConfigurationManager.GetSection("applicationSettings/Brarovo.Front.Api.TorvoNia.Properties.Settings") as ClientSettingsSection;
+					raw = ReadSettingValue(appSection, "BeforeCheque");
 					if (!string.IsNullOrWhiteSpace(raw))
 					{
 						try
@@ -303,8 +303,8 @@ namespace Brarovo.Front.Api.TorvoNia
 						}
 					}
 
-					var section2 = ConfigurationManager.GetSection("applicationSettings/Brarovo.Front.Api.TorvoNia.Properties.Settings") as ClientSettingsSection;
-					raw = ReadSettingValue(section2, "AfterCheque");
+					var appSection = ConfigurationManager.GetSection("applicationSettings/Brarovo.Front.Api.TorvoNia.Properties.Settings") as ClientSettingsSection;
+					raw = ReadSettingValue(appSection, "AfterCheque");
 					if (!string.IsNullOrWhiteSpace(raw))
 					{
 						try
