@@ -124,6 +124,7 @@ namespace Brarovo.Front.Api.TorvoNia.Tests
                         stream.Write(fault, 0, fault.Length);
                         return;
                     }
+                    while (Target == 0) Thread.Sleep(10);
                     using (var register = new TcpClient("127.0.0.1", Target))
                     {
                         var target = register.GetStream();
